@@ -14,6 +14,7 @@ using UnityEngine;
 
 namespace Cytanix
 {
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     public partial class CytanixPlugin : BaseUnityPlugin
     {
         internal const string ModName = "Cytanix";
@@ -98,6 +99,20 @@ namespace Cytanix
             // replaces the modifier instead of stacking entries.
             shared.m_damageModifiers.RemoveAll(pair => pair.m_type == type);
             shared.m_damageModifiers.Add(new HitData.DamageModPair { m_type = type, m_modifier = modifier });
+        }
+
+        public void Awake()
+        {
+            _serverConfigLocked = config("1 - General", "Lock Configuration", Toggle.On,
+                "If on, the configuration is locked and can be changed by server admins only.");
+            _ = ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
+            _serverConfigLocked.SettingChanged += (_, _) => RefreshAdditionalConfigSyncLocks();
+
+            PilotingSkill.Initialize();
+            JetpackSkill.Initialize();
+
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
+            SetupWatcher();
         }
 
         private void OnDestroy()

@@ -1,0 +1,44 @@
+// Stand-in for the game's helpers (StringExtensionMethods, Utils).
+using UnityEngine;
+
+public static class StringExtensionMethods
+{
+    /// <summary>A string hash that is the same in every run (FNV-1a over the characters).</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint hash = 2166136261;
+            foreach (char c in str)
+            {
+                hash = (hash ^ (c & 0xFFu)) * 16777619;
+                hash = (hash ^ (uint)(c >> 8)) * 16777619;
+            }
+            return (int)hash;
+        }
+    }
+}
+
+public static class Utils
+{
+    /// <summary>A prefab's name without the "(Clone)" suffix that instances carry.</summary>
+    public static string GetPrefabName(string name)
+    {
+        int index = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
+        return index >= 0 ? name.Substring(0, index) : name;
+    }
+
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    /// <summary>The first descendant of that name, searched depth first.</summary>
+    public static Transform FindChild(Transform aParent, string aName)
+    {
+        foreach (Transform child in aParent)
+        {
+            if (child.name == aName) return child;
+            Transform found = FindChild(child, aName);
+            if (found != null) return found;
+        }
+        return null;
+    }
+}

@@ -1,0 +1,151 @@
+// Stand-in for the Unity engine's Transform: hierarchy, local and world position, rotation and scale.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_parent;
+        internal readonly List<Transform> m_children = new List<Transform>();
+        internal Vector3 m_localPosition = Vector3.zero;
+        internal Quaternion m_localRotation = Quaternion.identity;
+        internal Vector3 m_localScale = Vector3.one;
+
+        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public int childCount => m_children.Count;
+        public Transform GetChild(int index) => m_children[index];
+        public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+        public void SetSiblingIndex(int index) { if (m_parent == null) return; m_parent.m_children.Remove(this); m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this); }
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public bool hasChanged { get; set; }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (p == m_parent) return;
+            Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
+            bool wasActive = gameObject.activeInHierarchy;
+            m_parent?.m_children.Remove(this);
+            m_parent = p;
+            p?.m_children.Add(this);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                Vector3 ps = p == null ? Vector3.one : p.lossyScale;
+                m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            if (!wasActive && gameObject.activeInHierarchy)
+                foreach (GameObject go in Walk(gameObject, false)) go.RunAwakeAndEnable();
+        }
+
+        private static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
+        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
+            set => m_localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
+            set => m_localRotation = (m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value).normalized;
+        }
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+
+        public Vector3 lossyScale
+        {
+            get => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+        }
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            Vector3 local = m_localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
+            return m_parent == null ? local : m_parent.TransformPoint(local);
+        }
+
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Vector3 inParent = m_parent == null ? p : m_parent.InverseTransformPoint(p);
+            Vector3 v = Quaternion.Inverse(m_localRotation) * (inParent - m_localPosition);
+            return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
+        }
+
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
+
+        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
+        public void Rotate(Vector3 euler, Space relativeTo = Space.Self)
+        {
+            Quaternion q = Quaternion.Euler(euler);
+            if (relativeTo == Space.Self) localRotation = m_localRotation * q;
+            else rotation = q * rotation;
+        }
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            if (relativeTo == Space.Self) localRotation = m_localRotation * q;
+            else rotation = q * rotation;
+        }
+        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
+        public void LookAt(Transform target) => LookAt(target.position);
+
+        public Transform Find(string n)
+        {
+            Transform current = this;
+            foreach (string part in n.Split('/'))
+            {
+                current = current.m_children.FirstOrDefault(c => c.name == part);
+                if (current == null) return null;
+            }
+            return current;
+        }
+
+        public Transform FindChild(string n) => Find(n);
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.m_parent) if (t == p) return true;
+            return false;
+        }
+
+        public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null); }
+
+        /// <summary>The object and every object under it, parents first.</summary>
+        internal static IEnumerable<GameObject> Walk(GameObject root, bool includeInactive)
+        {
+            if (!includeInactive && !root.m_activeSelf) yield break;
+            yield return root;
+            foreach (Transform child in root.transform.m_children.ToArray())
+                foreach (GameObject go in Walk(child.gameObject, includeInactive))
+                    yield return go;
+        }
+    }
+}
