@@ -103,7 +103,7 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
         internal bool m_isAsset;
-        private readonly Transform m_transform;
+        private Transform m_transform;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -163,6 +163,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             if (type == typeof(Transform)) return m_transform;
+            if (typeof(Transform).IsAssignableFrom(type)) return m_transform = m_transform.ReplaceWith((Transform)Activator.CreateInstance(type, true));
             Component c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             m_components.Add(c);
@@ -434,7 +435,7 @@ namespace UnityEngine
             map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject copy = CopyStructure(source, map);
             foreach (KeyValuePair<object, object> pair in map.ToArray())
-                if (pair.Key is Component src && !(src is Transform))
+                if (pair.Key is Component src && (!(src is Transform) || src.GetType() != typeof(Transform)))
                     CopyFields(src, pair.Value, map);
             copy.name = source.name + "(Clone)";
             if (parent != null) copy.transform.SetParent(parent, false);
@@ -452,6 +453,7 @@ namespace UnityEngine
                 layer = source.layer, tag = source.tag, hideFlags = source.hideFlags,
             };
             copy.m_activeSelf = source.m_activeSelf;
+            if (source.transform.GetType() != typeof(Transform)) copy.AddComponent(source.transform.GetType());
             map[source] = copy;
             map[source.transform] = copy.transform;
             copy.transform.m_localPosition = source.transform.m_localPosition;
@@ -476,7 +478,7 @@ namespace UnityEngine
             return copy;
         }
 
-        private static readonly HashSet<Type> s_engineBases = new HashSet<Type> { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour) };
+        private static readonly HashSet<Type> s_engineBases = new HashSet<Type> { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
 
         internal static void CopyFields(object source, object target, Dictionary<object, object> map)
         {

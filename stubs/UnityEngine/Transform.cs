@@ -47,6 +47,24 @@ namespace UnityEngine
                 foreach (GameObject go in Walk(gameObject, false)) go.RunAwakeAndEnable();
         }
 
+        /// <summary>Hands this transform's place in the hierarchy to a RectTransform, as the engine does when one is added.</summary>
+        internal Transform ReplaceWith(Transform replacement)
+        {
+            if (GetType() == replacement.GetType()) return this;
+            replacement.m_gameObject = m_gameObject;
+            replacement.m_parent = m_parent;
+            replacement.m_localPosition = m_localPosition;
+            replacement.m_localRotation = m_localRotation;
+            replacement.m_localScale = m_localScale;
+            replacement.m_children.AddRange(m_children);
+            foreach (Transform child in m_children) child.m_parent = replacement;
+            if (m_parent != null) m_parent.m_children[m_parent.m_children.IndexOf(this)] = replacement;
+            List<Component> components = m_gameObject.m_components;
+            components[components.IndexOf(this)] = replacement;
+            m_destroyed = true;
+            return replacement;
+        }
+
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
@@ -147,5 +165,10 @@ namespace UnityEngine
                 foreach (GameObject go in Walk(child.gameObject, includeInactive))
                     yield return go;
         }
+    }
+
+    /// <summary>The transform of a UI element; its layout members are in the UI stand-in.</summary>
+    public partial class RectTransform : Transform
+    {
     }
 }
