@@ -15,7 +15,18 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId = 1;
+        private static readonly List<WeakReference<Object>> s_all = new List<WeakReference<Object>>();
         private readonly int m_instanceId = s_nextId++;
+
+        protected Object() { s_all.Add(new WeakReference<Object>(this)); }
+
+        /// <summary>Every live object, scene objects and assets alike.</summary>
+        internal static IEnumerable<Object> AllObjects()
+        {
+            s_all.RemoveAll(w => !w.TryGetTarget(out Object o) || o.m_destroyed);
+            foreach (WeakReference<Object> w in s_all.ToArray())
+                if (w.TryGetTarget(out Object o)) yield return o;
+        }
         internal bool m_destroyed;
         private string m_name = "";
 
