@@ -27,13 +27,17 @@ public static class Program
         HostLoop.Step();
 
         GameObject main = new GameObject("_GameMain");
+        main.AddComponent<ZNetScene>();
         main.AddComponent<ObjectDB>();
         main.AddComponent<ZoneSystem>();
         main.AddComponent<MessageHud>();
+        main.AddComponent<InventoryGui>();
+        new GameObject("Hud", typeof(RectTransform)).AddComponent<Hud>();
+        new GameObject("GameCamera").AddComponent<GameCamera>();
         Game game = main.AddComponent<Game>();
         game.m_playerPrefab = title.m_playerPrefab;
         HostLoop.Step();
-        Player player = game.SpawnPlayer(Vector3.zero);
+        Player player = game.SpawnPlayer(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f));
         HostLoop.Step();
         return player;
     }

@@ -107,10 +107,12 @@ namespace Cytanix
                 "If on, the configuration is locked and can be changed by server admins only.");
             _ = ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
             _serverConfigLocked.SettingChanged += (_, _) => RefreshAdditionalConfigSyncLocks();
+            RegisterAdditionalConfigSync(PieceManager.BuildPiece.ConfigSync);
 
             PilotingSkill.Initialize();
             JetpackSkill.Initialize();
 
+            Buildingpieces.Register();
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
             SetupWatcher();
         }

@@ -48,6 +48,7 @@ namespace BepInEx
             Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
         }
     }
 
@@ -129,9 +130,7 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 Logger.LogSource.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                BaseUnityPlugin plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
-                PluginInfos[metadata.GUID] = plugin.Info;
-                loaded.Add(plugin);
+                loaded.Add((BaseUnityPlugin)ManagerObject.AddComponent(type));
             }
             return loaded;
         }

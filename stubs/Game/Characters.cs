@@ -22,12 +22,115 @@ public class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
+    private static long s_nextPlayerID = 1000;
     public Skills m_skills;
+    public ZNetView m_nview;
+    public Rigidbody m_body;
+    public float m_maxCarryWeight = 300f;
+    public float m_carryWeight;
+    public IDoodadController m_doodadController;
+    public bool m_attached;
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset;
+    public string m_attachAnimation = "";
+    public bool m_attachedToShip;
+    public Vector3 m_moveDir;
+    public bool m_attack, m_attackHold, m_secondaryAttack, m_blocking, m_jump, m_crouch, m_run, m_dodge;
+    private long m_playerID;
 
     protected virtual void Awake()
     {
         m_skills = GetComponent<Skills>();
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        m_playerID = s_nextPlayerID++;
         s_players.Add(this);
+    }
+
+    protected virtual void LateUpdate()
+    {
+        // An attached player stays on its attach point, which may move with a ship.
+        if (m_attached && m_attachPoint != null)
+            transform.SetPositionAndRotation(m_attachPoint.position, m_attachPoint.rotation);
+    }
+
+    public long GetPlayerID() => m_playerID;
+    public bool IsEncumbered() => m_carryWeight > m_maxCarryWeight;
+
+    /// <summary>What the player's controller hands on each step; the player keeps what it receives.</summary>
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        m_moveDir = movedir;
+        m_attack = attack;
+        m_attackHold = attackHold;
+        m_secondaryAttack = secondaryAttack;
+        m_blocking = blockHold;
+        m_jump = jump;
+        m_crouch = crouch;
+        m_run = run;
+        m_dodge = dodge;
+    }
+
+    /// <summary>Uses what the object (or a parent) offers to be used.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    public void StartDoodadControl(IDoodadController controller)
+    {
+        m_doodadController = controller;
+        (controller as ShipControlls)?.OnUseStart(this);
+    }
+
+    public void StopDoodadControl()
+    {
+        IDoodadController controller = m_doodadController;
+        if (controller == null) return;
+        m_doodadController = null;
+        if (controller.IsValid()) controller.OnUseStop(this);
+        AttachStop();
+    }
+
+    public Ship GetControlledShip() => m_doodadController != null && m_doodadController.IsValid() ? m_doodadController.GetControlledComponent() as Ship : null;
+
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        m_attachPoint = attachPoint;
+        m_detachOffset = detachOffset;
+        m_attachAnimation = attachAnimation;
+        m_attachedToShip = onShip;
+        transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
+    }
+
+    public void AttachStop()
+    {
+        if (!m_attached) return;
+        if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
+        m_attached = false;
+        m_attachPoint = null;
+        m_attachedToShip = false;
+    }
+
+    public bool IsAttached() => m_attached;
+    public Transform GetAttachPoint() => m_attachPoint;
+    public void ResetAttachCameraPoint() { }
+
+    /// <summary>A near teleport moves the player at once and reports success.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.SetPositionAndRotation(pos, rot);
+        return true;
+    }
+
+    public Ship GetStandingOnShip()
+    {
+        foreach (Ship ship in Object.FindObjectsOfType<Ship>())
+            foreach (Collider c in ship.GetComponentsInChildren<Collider>())
+                if (!c.isTrigger && c.enabled && (c.ClosestPoint(transform.position + Vector3.down * 0.1f) - transform.position).sqrMagnitude < 0.05f) return ship;
+        return null;
     }
 
     protected virtual void OnDestroy()

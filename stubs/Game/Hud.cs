@@ -1,5 +1,6 @@
-// Stand-in for the game's messages and localisation (MessageHud, Localization): messages are kept in a
-// queue, words are kept per language and "$key" tokens are replaced with the selected language's words.
+// Stand-in for the game's HUD, messages, inventory screen, camera and localisation (Hud, MessageHud,
+// InventoryGui, GameCamera, Localization): messages are kept in a queue, words are kept per language and
+// "$key" tokens are replaced with the selected language's words.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -55,4 +56,51 @@ public class Localization
             : english != null && english.TryGetValue(m.Groups[1].Value, out string e) ? e
             : "[" + m.Groups[1].Value + "]");
     }
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+    public GameObject m_shipHudRoot;
+
+    private void Awake()
+    {
+        instance = this;
+        if (!(transform is RectTransform)) gameObject.AddComponent<RectTransform>();
+        ((RectTransform)transform).sizeDelta = new Vector2(1920f, 1080f);
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        m_shipHudRoot = new GameObject("ShipHud", typeof(RectTransform));
+        m_shipHudRoot.transform.SetParent(m_rootObject.transform, false);
+        m_shipHudRoot.SetActive(false);
+    }
+
+    /// <summary>Whether the radial menu is open; this stand-in has none.</summary>
+    public static bool InRadial() => false;
+
+    private void Update()
+    {
+        // The game's ship panel shows while the local player steers a ship.
+        Player player = Player.m_localPlayer;
+        bool piloting = player != null && player.GetControlledShip() != null;
+        if (m_shipHudRoot.activeSelf != piloting) m_shipHudRoot.SetActive(piloting);
+    }
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public bool m_visible;
+
+    private void Awake() => instance = this;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    private void Awake() => instance = this;
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game's items and combat data (ItemDrop, HitData, Attack, PieceTable): data holders and
-// the methods whose patches the add-on reports.
+// Stand-in for the game's items and combat data (ItemDrop, HitData, Attack): data holders and the
+// methods whose patches the add-on reports.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -24,6 +24,7 @@ public class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public int m_maxStackSize = 1;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
+            public PieceTable m_buildPieces;
         }
 
         public SharedData m_shared = new SharedData();
@@ -53,11 +54,4 @@ public class HitData
 public class Attack
 {
     public static ItemDrop.ItemData FindAmmo(Humanoid character, ItemDrop.ItemData weapon) => null;
-}
-
-public class PieceTable : MonoBehaviour
-{
-    public List<GameObject> m_pieces = new List<GameObject>();
-
-    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost) { }
 }

@@ -30,15 +30,29 @@ public static class Utils
 
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
-    /// <summary>The first descendant of that name, searched depth first.</summary>
-    public static Transform FindChild(Transform aParent, string aName)
+    public enum IterativeSearchType { DepthFirst, BreadthFirst }
+
+    /// <summary>The first descendant of that name, searched depth first or level by level.</summary>
+    public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType = IterativeSearchType.BreadthFirst)
     {
-        foreach (Transform child in aParent)
+        if (searchType == IterativeSearchType.DepthFirst)
         {
-            if (child.name == aName) return child;
-            Transform found = FindChild(child, aName);
-            if (found != null) return found;
+            foreach (Transform child in aParent)
+            {
+                if (child.name == aName) return child;
+                Transform found = FindChild(child, aName, searchType);
+                if (found != null) return found;
+            }
+            return null;
         }
+        System.Collections.Generic.Queue<Transform> queue = new System.Collections.Generic.Queue<Transform>();
+        queue.Enqueue(aParent);
+        while (queue.Count > 0)
+            foreach (Transform child in queue.Dequeue())
+            {
+                if (child.name == aName) return child;
+                queue.Enqueue(child);
+            }
         return null;
     }
 }

@@ -16,6 +16,9 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
+        private static Texture2D s_white;
+        public static Texture2D whiteTexture => s_white ??= new Texture2D(4, 4) { name = "UnityWhite" };
+
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
 
@@ -49,6 +52,13 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.AllObjects().OfType<T>().ToArray();
+
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            T asset = (T)Activator.CreateInstance(typeof(T), true);
+            asset.name = Path.GetFileNameWithoutExtension(path);
+            return asset;
+        }
     }
 
     public class AssetBundle : Object

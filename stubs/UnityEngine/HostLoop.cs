@@ -34,6 +34,7 @@ namespace UnityEngine
             s_up.Clear(); s_up.UnionWith(s_releasedThisStep); s_releasedThisStep.Clear();
 
             RunMessage("FixedUpdate");
+            Physics.Simulate(dt);
             Time.fixedTime += dt;
             foreach (Behaviour b in ActiveBehaviours())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; b.CallMessage("Start"); }

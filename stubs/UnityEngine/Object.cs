@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
-// Behaviour, MonoBehaviour): life cycle, components, hierarchy, Instantiate and Destroy.
+// Behaviour, MonoBehaviour): life cycle, components, hierarchy, Instantiate and Destroy; and the
+// UnityEngine.SceneManagement namespace, which the add-on imports without using.
 // No rendering or physics; the host loop that drives it is in HostLoop.cs.
 using System;
 using System.Collections;
@@ -531,5 +532,13 @@ namespace UnityEngine
             }
             return value;
         }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    // The add-on imports this namespace but uses none of its types; this keeps the import valid.
+    internal static class NamespacePlaceholder
+    {
     }
 }
