@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class FejdStartup : MonoBehaviour
+public partial class FejdStartup : MonoBehaviour
 {
     public static FejdStartup instance;
     public GameObject m_playerPrefab;
