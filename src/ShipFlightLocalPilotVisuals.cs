@@ -146,13 +146,8 @@ namespace Cytanix
 
         private void HideRenderers()
         {
-            // The m_hidden flag makes hiding and restoring idempotent, so calling them every frame
-            // costs only the check.
-            if (m_hidden)
-            {
-                return;
-            }
-
+            // Hiding is applied every frame, because ShipFlight turns the flight renderers back on
+            // in each physics step; m_hidden tells RestoreRenderers that there is something to undo.
             foreach (RendererState state in m_rendererStates)
             {
                 if (state.Renderer != null)

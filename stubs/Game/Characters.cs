@@ -35,7 +35,7 @@ public partial class Player : Humanoid
     public string m_attachAnimation = "";
     public bool m_attachedToShip;
     public Vector3 m_moveDir;
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_blocking, m_jump, m_crouch, m_run, m_dodge;
+    public bool m_attack, m_attackHold, m_secondaryAttack, m_block, m_blocking, m_jump, m_crouch, m_run, m_dodge;
     private long m_playerID;
 
     protected virtual void Awake()
@@ -64,6 +64,7 @@ public partial class Player : Humanoid
         m_attack = attack;
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
+        m_block = block;
         m_blocking = blockHold;
         m_jump = jump;
         m_crouch = crouch;

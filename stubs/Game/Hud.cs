@@ -79,12 +79,15 @@ public class Hud : MonoBehaviour
     /// <summary>Whether the radial menu is open; this stand-in has none.</summary>
     public static bool InRadial() => false;
 
+    private bool m_piloting;
+
     private void Update()
     {
-        // The game's ship panel shows while the local player steers a ship.
+        // The game's ship panel shows when the local player takes a ship's helm and stays off while it steers none.
         Player player = Player.m_localPlayer;
         bool piloting = player != null && player.GetControlledShip() != null;
-        if (m_shipHudRoot.activeSelf != piloting) m_shipHudRoot.SetActive(piloting);
+        if (!piloting || !m_piloting) m_shipHudRoot.SetActive(piloting);
+        m_piloting = piloting;
     }
 }
 

@@ -78,7 +78,6 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     {
         m_ship = GetComponentInParent<Ship>();
         m_nview = GetComponentInParent<ZNetView>();
-        if (m_attachPoint == null) m_attachPoint = transform;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RequestControl", RPC_RequestControl);
         m_nview.Register<long>("ReleaseControl", RPC_ReleaseControl);
@@ -100,7 +99,8 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         return false;
     }
 
-    private bool InUseDistance(Humanoid character) => Vector3.Distance(character.transform.position, m_attachPoint.position) < m_maxUseRange;
+    private Transform AttachPoint => m_attachPoint != null ? m_attachPoint : transform;
+    private bool InUseDistance(Humanoid character) => Vector3.Distance(character.transform.position, AttachPoint.position) < m_maxUseRange;
 
     public long GetUser() => m_nview.GetZDO()?.GetLong(ZDOVars.s_user) ?? 0L;
 
@@ -140,7 +140,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public void OnUseStart(Player player)
     {
         if (!m_ship.m_players.Contains(player)) m_ship.m_players.Add(player);
-        player.AttachStart(m_attachPoint, null, false, false, true, m_attachAnimation, m_detachOffset);
+        player.AttachStart(AttachPoint, null, false, false, true, m_attachAnimation, m_detachOffset);
     }
 }
 

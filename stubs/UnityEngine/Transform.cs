@@ -36,6 +36,8 @@ namespace UnityEngine
             m_parent?.m_children.Remove(this);
             m_parent = p;
             p?.m_children.Add(this);
+            // A child put under a prefab becomes part of that asset.
+            if (p != null && p.gameObject.m_isAsset && !gameObject.m_isAsset) HostLoop.MakePrefab(gameObject);
             if (worldPositionStays)
             {
                 position = pos;

@@ -21,6 +21,7 @@ namespace Cytanix.Tests
         public GameFixture()
         {
             Logger.LogWritten += (source, level, text) => { lock (Log) Log.Add($"{level}|{source.SourceName}|{text}"); };
+            UnityEngine.Debug.Logged += (text, type) => { lock (Log) Log.Add($"{type}|Unity|{text}"); };
             LocalPlayer = Program.Boot(ConfigFolder);
         }
 
