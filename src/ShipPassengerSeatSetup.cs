@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace Cytanix
@@ -114,7 +113,7 @@ namespace Cytanix
                     continue;
 
                 string anchorName = (flying ? SeatFlightAnchorNamePrefix : SeatGroundAnchorNamePrefix) + (i + 1);
-                Transform anchor = PreferSeatAnchors ? FindChildRecursive(transform, anchorName) : null;
+                Transform anchor = PreferSeatAnchors ? Utils.FindChild(transform, anchorName, Utils.IterativeSearchType.DepthFirst) : null;
                 if (anchor != null)
                 {
                     seat.SetPositionAndRotation(anchor.position, anchor.rotation);
@@ -127,24 +126,6 @@ namespace Cytanix
                 Vector3 euler = angles != null && i < angles.Length ? angles[i] : Vector3.zero;
                 seat.SetPositionAndRotation(transform.TransformPoint(position), transform.rotation * Quaternion.Euler(euler));
             }
-        }
-
-        private static Transform FindChildRecursive(Transform parent, string childName)
-        {
-            if (parent == null || string.IsNullOrEmpty(childName))
-                return null;
-
-            if (parent.name.Equals(childName, StringComparison.OrdinalIgnoreCase))
-                return parent;
-
-            foreach (Transform child in parent)
-            {
-                Transform found = FindChildRecursive(child, childName);
-                if (found != null)
-                    return found;
-            }
-
-            return null;
         }
     }
 }

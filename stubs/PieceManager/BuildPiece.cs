@@ -113,7 +113,7 @@ namespace PieceManager
         private void BindConfig()
         {
             if (!ConfigurationEnabled || SpecialProperties.NoConfig || m_plugin == null || m_costsConfig != null) return;
-            string section = Localization.instance.Localize(Name.Key == null ? Prefab.name : "$" + Name.Key);
+            string section = Localization.instance.Localize("$" + Name.Key);
             string costs = string.Join(",", RequiredItems.Requirements.Select(r => $"{r.Item}:{r.Amount}:{r.Recover}"));
             m_costsConfig = m_plugin.Config.Bind(section, "Crafting Costs", costs, new ConfigDescription("Item costs to build the piece: Item:Amount:Recover, comma separated."));
             m_stationConfig = m_plugin.Config.Bind(section, "Crafting Station", Crafting.Station, new ConfigDescription("The crafting station the piece is built at."));
