@@ -70,6 +70,9 @@ namespace UnityEngine
             return go;
         }
 
+        /// <summary>Sets the graphics device the machine reports (Null for a headless server).</summary>
+        public static void SetGraphicsDevice(Rendering.GraphicsDeviceType device) => SystemInfo.s_graphicsDeviceType = device;
+
         internal static bool IsHeld(KeyCode key) => s_held.Contains(key);
         internal static bool WentDown(KeyCode key) => s_down.Contains(key);
         internal static bool WentUp(KeyCode key) => s_up.Contains(key);
