@@ -111,6 +111,13 @@ namespace Cytanix
 
             PilotingSkill.Initialize();
             JetpackSkill.Initialize();
+            RifleAnimationSystem.Initialize(
+                config("3 - Rifle Animations", "Enable Rifle Animations", Toggle.On,
+                    "If on, the listed rifles use the rifle upper-body animations."),
+                config("3 - Rifle Animations", "Additional Rifle Prefabs", "",
+                    "More weapon prefab names that count as rifles, separated by comma, semicolon, tab or new line."),
+                config("3 - Rifle Animations", "Excluded Rifle Prefabs", "",
+                    "Weapon prefab names that never count as rifles, even built-in ones; same separators."));
 
             Buildingpieces.Register();
             _harmony.PatchAll(Assembly.GetExecutingAssembly());

@@ -2501,7 +2501,7 @@ namespace Cytanix
                 RifleAnimationSystem.RifleClipRole fireRole = fireCrouched
                     && RifleAnimationSystem.GetClip(RifleAnimationSystem.RifleClipRole.ShootCrouch) != null
                     ? RifleAnimationSystem.RifleClipRole.ShootCrouch
-                    : RifleAnimationSystem.RifleClipRole.ShootStanding;
+                    : RifleAnimationSystem.RifleClipRole.Shoot;
                 SwitchRoleContinuous(fireRole, RifleCustomMaskMode.UpperRifle,
                     baseChanged || !_hasCurrentUpperRole || _currentUpperRole != fireRole);
             }

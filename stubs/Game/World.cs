@@ -27,6 +27,7 @@ public partial class FejdStartup : MonoBehaviour
         prefab.AddComponent<Skills>();
         prefab.AddComponent<Player>();
         prefab.AddComponent<PlayerController>();
+        AddPlayerRig(prefab);
         return prefab;
     }
 }

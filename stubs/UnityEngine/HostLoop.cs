@@ -108,7 +108,8 @@ namespace UnityEngine
             {
                 if (!s_invokes.Contains(invoke)) continue;
                 if (!Object.IsAlive(invoke.Target)) { s_invokes.Remove(invoke); continue; }
-                if (invoke.Due > Time.time + 1e-5f || !invoke.Target.isActiveAndEnabled) continue;
+                // A disabled behaviour's invokes still run; an inactive object's wait.
+                if (invoke.Due > Time.time + 1e-5f || !invoke.Target.gameObject.activeInHierarchy) continue;
                 if (invoke.Repeat > 0f) invoke.Due += invoke.Repeat; else s_invokes.Remove(invoke);
                 invoke.Target.CallMessage(invoke.Method);
             }
