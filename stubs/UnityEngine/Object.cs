@@ -497,9 +497,18 @@ namespace UnityEngine
             for (Type t = source.GetType(); t != null && !s_engineBases.Contains(t); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly && f.FieldType.IsValueType == false && f.GetValue(source) is Delegate) continue;
-                    f.SetValue(target, Remap(f.GetValue(source), map));
+                    object value = f.GetValue(source);
+                    // As in the engine, only what it serializes is copied; other fields keep the copy's own initial value.
+                    if (!IsSerialized(value)) continue;
+                    f.SetValue(target, Remap(value, map));
                 }
+        }
+
+        private static bool IsSerialized(object value)
+        {
+            if (value == null || value is Object || value is string || value is Array || value.GetType().IsValueType) return true;
+            Type type = value.GetType();
+            return !(value is Delegate) && ((type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) || type.IsSerializable);
         }
 
         private static object Remap(object value, Dictionary<object, object> map)
