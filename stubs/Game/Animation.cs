@@ -7,6 +7,11 @@ using UnityEngine;
 
 public partial class Character
 {
+    public static readonly int s_onGround = Animator.StringToHash("onGround");
+    public static readonly int s_inWater = Animator.StringToHash("inWater");
+    public static readonly int s_encumbered = Animator.StringToHash("encumbered");
+    public static readonly int s_forwardSpeed = Animator.StringToHash("forward_speed");
+    public static readonly int s_animatorFalling = Animator.StringToHash("falling");
     public Animator m_animator;
     public ZSyncAnimation m_zanim;
 }
@@ -22,6 +27,8 @@ public class ZSyncAnimation : MonoBehaviour
     }
 
     public void SetTrigger(string name) => m_animator?.SetTrigger(name);
+    public void SetBool(int hash, bool value) => m_animator?.SetBool(hash, value);
+    public void SetFloat(int hash, float value) => m_animator?.SetFloat(hash, value);
 }
 
 /// <summary>Receives the animation events of the character's clips, on the Animator's object.</summary>
@@ -92,6 +99,7 @@ public partial class FejdStartup
         Dictionary<string, string> clips = new Dictionary<string, string>
         {
             { "Crossbow Blocking", "Crossbow Idle Block" }, { "crossbow fire", "Fire Crossbow" }, { "Reload crossbow", "Reload Crossbow" },
+            { "Movement", "Idle" }, { "Jump", "Jump" }, { "Jump Loop", "Falling" },
         };
         RuntimeAnimatorController controller = new RuntimeAnimatorController { name = "PlayerController" };
         foreach ((string layer, string[] states) in new[] { ("Base Layer", s_baseStates), ("UpperBody", s_upperStates) })
@@ -111,6 +119,8 @@ public partial class FejdStartup
             ("crouching", AnimatorControllerParameterType.Bool), ("blocking", AnimatorControllerParameterType.Bool),
             ("statei", AnimatorControllerParameterType.Int), ("dodge", AnimatorControllerParameterType.Trigger),
             ("crossbow_fire", AnimatorControllerParameterType.Trigger), ("reload_crossbow", AnimatorControllerParameterType.Trigger),
+            ("onGround", AnimatorControllerParameterType.Bool), ("inWater", AnimatorControllerParameterType.Bool),
+            ("encumbered", AnimatorControllerParameterType.Bool), ("falling", AnimatorControllerParameterType.Bool),
         })
             controller.m_parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         return controller;

@@ -71,6 +71,9 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
     public void ResetZDO() => m_zdo = null;
 
+    /// <summary>Removes the networked object from the world.</summary>
+    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
+
     public void Register(string name, Action<long> handler) => m_rpcs[name] = handler;
     public void Register<T>(string name, Action<long, T> handler) => m_rpcs[name] = handler;
     public void Register<T, U>(string name, Action<long, T, U> handler) => m_rpcs[name] = handler;

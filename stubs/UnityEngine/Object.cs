@@ -419,6 +419,9 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        public bool didAwake => m_awoken;
+        public bool didStart => m_started;
+
         public void Invoke(string methodName, float time) => HostLoop.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => HostLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => HostLoop.CancelInvokes(this, null);

@@ -280,7 +280,7 @@ namespace Cytanix.Tests
             Assert.True(flight.IsFlying());
             Assert.InRange(ship.m_body.linearVelocity.magnitude, 0f, 0.5f);
 
-            _player.Interact(ship.m_shipControlls.gameObject, false, false);
+            TakeHelmAt(ship);
             Tap(KeyCode.F);
             Assert.False(flight.IsFlying());
             Assert.Equal("<color=yellow>Modo vuelo desactivado</color>", LastMessage());
@@ -370,7 +370,9 @@ namespace Cytanix.Tests
             AssertNear(ship.transform.TransformPoint(new Vector3(-0.42f, 6.5f, -1.6f)), _player.transform.position);
             Assert.Contains(_player, ship.m_players);
 
-            Tap(KeyCode.G);
+            HostLoop.Press(KeyCode.G);
+            HostLoop.Step();
+            HostLoop.Release(KeyCode.G);
             AssertNear(ship.transform.TransformPoint(new Vector3(-4.5f, 1.25f, -5.5f)), _player.transform.position);
             Assert.DoesNotContain(_player, ship.m_players);
 
