@@ -29,6 +29,7 @@ namespace Cytanix
         internal static string ConnectionError = "";
 
         private readonly Harmony _harmony = new Harmony(ModGUID);
+        private FileSystemWatcher _watcher;
 
         public static readonly ManualLogSource CytanixLogger =
             BepInEx.Logging.Logger.CreateLogSource(ModName);
@@ -193,7 +194,8 @@ namespace Cytanix
         {
             // Watches only this add-on's config file; saves from editors can show up as change,
             // create or rename events, so all three trigger a reload.
-            FileSystemWatcher watcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
+            // Held in a field, because a watcher nothing references is collected and stops raising events.
+            FileSystemWatcher watcher = _watcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
             watcher.Changed += ReadConfigValues;
             watcher.Created += ReadConfigValues;
             watcher.Renamed += ReadConfigValues;

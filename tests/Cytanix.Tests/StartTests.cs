@@ -48,6 +48,7 @@ namespace Cytanix.Tests
         {
             ConfigEntry<Toggle> entry = LockEntry();
             entry.Value = Toggle.On;
+            GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
             File.WriteAllText(_game.ConfigPath, File.ReadAllText(_game.ConfigPath).Replace("Lock Configuration = On", "Lock Configuration = Off"));
             StepUntil(() => entry.Value == Toggle.Off);
             Assert.Equal(Toggle.Off, entry.Value);
