@@ -34,7 +34,6 @@ public class Localization
     private readonly Dictionary<string, Dictionary<string, string>> m_languages = new Dictionary<string, Dictionary<string, string>>();
     private string m_selected = "English";
 
-    public string GetSelectedLanguage() => m_selected;
     public void SetLanguage(string language) => m_selected = language;
 
     public void AddWord(string key, string value) => AddWord(m_selected, key, value);

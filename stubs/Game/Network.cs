@@ -26,7 +26,6 @@ public class ZDO
     /// <summary>Removes the object from the world, as the ZDO manager does when it is destroyed.</summary>
     public void Reset() => m_valid = false;
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
 
     public void Set(int hash, bool value) => m_values[hash] = value;
@@ -69,7 +68,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo != null && m_zdo.IsValid() ? m_zdo : null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
-    public void ResetZDO() => m_zdo = null;
 
     /// <summary>Removes the networked object from the world.</summary>
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
@@ -104,5 +102,4 @@ public static class ZInput
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
 }

@@ -34,7 +34,6 @@ namespace ServerSync
 
         public ConfigSync(string name) { Name = name; }
 
-        public IEnumerable<OwnConfigEntryBase> AllConfigs => m_entries;
 
         /// <summary>Set directly, the lock stays at that value; otherwise it follows the locking entry (non-zero is locked).</summary>
         public bool IsLocked

@@ -277,7 +277,6 @@ namespace UnityEngine
         private readonly bool[] m_bodyParts = Enumerable.Repeat(true, (int)AvatarMaskBodyPart.LastBodyPart).ToArray();
 
         public void SetHumanoidBodyPartActive(AvatarMaskBodyPart index, bool value) => m_bodyParts[CheckPart(index)] = value;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index) => m_bodyParts[CheckPart(index)];
 
         private static int CheckPart(AvatarMaskBodyPart index)
         {

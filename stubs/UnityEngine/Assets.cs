@@ -66,10 +66,8 @@ namespace UnityEngine
         private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
         private readonly List<Object> m_assets = new List<Object>();
 
-        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path), Path.GetFileName(path)) : null;
         public static AssetBundle LoadFromStream(Stream stream) { using MemoryStream ms = new MemoryStream(); stream.CopyTo(ms); return LoadFromMemory(ms.ToArray()); }
         public static AssetBundle LoadFromMemory(byte[] data) => LoadFromMemory(data, "");
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.ToArray();
 
         private static AssetBundle LoadFromMemory(byte[] data, string bundleName)
         {
@@ -117,9 +115,7 @@ namespace UnityEngine
 
         public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().ToArray();
         public Object[] LoadAllAssets() => m_assets.ToArray();
-        public string[] GetAllAssetNames() => m_assets.Select(a => a.name.ToLowerInvariant()).ToArray();
         public bool Contains(string assetName) => LoadAsset(assetName) != null;
-        public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); if (unloadAllLoadedObjects) m_assets.Clear(); }
     }
 
     internal static class TypeByName

@@ -18,9 +18,7 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> s_destroy = new List<(Object, float)>();
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_pressedThisStep = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_releasedThisStep = new HashSet<KeyCode>();
 
         /// <summary>Work queued from other threads or libraries, run after the invokes of each step.</summary>
         internal static event Action AfterInvokes;
@@ -31,7 +29,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             s_down.Clear(); s_down.UnionWith(s_pressedThisStep); s_pressedThisStep.Clear();
-            s_up.Clear(); s_up.UnionWith(s_releasedThisStep); s_releasedThisStep.Clear();
 
             RunMessage("FixedUpdate");
             Physics.Simulate(dt);
@@ -56,7 +53,7 @@ namespace UnityEngine
         }
 
         public static void Press(KeyCode key) { if (s_held.Add(key)) s_pressedThisStep.Add(key); }
-        public static void Release(KeyCode key) { if (s_held.Remove(key)) s_releasedThisStep.Add(key); }
+        public static void Release(KeyCode key) => s_held.Remove(key);
         public static void ReleaseAll() { foreach (KeyCode k in s_held.ToArray()) Release(k); }
 
         /// <summary>Turns a scene object into an asset (a prefab): it leaves the scene and runs no messages.</summary>
@@ -75,7 +72,6 @@ namespace UnityEngine
 
         internal static bool IsHeld(KeyCode key) => s_held.Contains(key);
         internal static bool WentDown(KeyCode key) => s_down.Contains(key);
-        internal static bool WentUp(KeyCode key) => s_up.Contains(key);
 
         private static List<Behaviour> ActiveBehaviours()
         {
@@ -161,7 +157,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
@@ -171,11 +166,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => HostLoop.IsHeld(key);
         public static bool GetKeyDown(KeyCode key) => HostLoop.WentDown(key);
-        public static bool GetKeyUp(KeyCode key) => HostLoop.WentUp(key);
-        public static bool GetMouseButton(int button) => HostLoop.IsHeld(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => HostLoop.WentDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => HostLoop.WentUp(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition { get; set; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -195,8 +185,6 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write(message, LogType.Warning);
         public static void LogError(object message) => Write(message, LogType.Error);
         public static void LogException(Exception ex) => Write(ex, LogType.Exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public enum KeyCode

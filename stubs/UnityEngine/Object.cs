@@ -66,7 +66,6 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { m_destroyed = true; }
 
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, null, null);
@@ -141,7 +140,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_isAsset && IsAlive(this) && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -436,10 +434,7 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine) => HostLoop.StopCoroutines(this, routine);
-        public void StopAllCoroutines() => HostLoop.StopCoroutines(this, null);
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Copies a hierarchy the way Instantiate does, pointing references inside the copy at the copy.</summary>

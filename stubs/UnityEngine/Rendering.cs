@@ -193,7 +193,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetTexture(string name, Texture value) => m_textures[name] = value;
-        public Texture GetTexture(string name) => m_textures.TryGetValue(name, out Texture t) ? t : null;
         public void SetTextureOffset(string name, Vector2 value) => m_textureOffsets[name] = value;
         public Vector2 GetTextureOffset(string name) => m_textureOffsets.TryGetValue(name, out Vector2 v) ? v : Vector2.zero;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
