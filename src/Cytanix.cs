@@ -119,6 +119,9 @@ namespace Cytanix
                     "More weapon prefab names that count as rifles, separated by comma, semicolon, tab or new line."),
                 config("3 - Rifle Animations", "Excluded Rifle Prefabs", "",
                     "Weapon prefab names that never count as rifles, even built-in ones; same separators."));
+            StarWarsBodyHiding.Initialize(
+                config("4 - Body Hiding", "Hidden Body Bones", "",
+                    "Body-mesh bones each armour prefab hides while equipped, as PrefabName=1,2,3; Other=4 (entries separated by semicolon or new line)."));
 
             Buildingpieces.Register();
             _harmony.PatchAll(Assembly.GetExecutingAssembly());

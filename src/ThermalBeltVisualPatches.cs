@@ -51,6 +51,18 @@ namespace Cytanix
         }
 
         /// <summary>
+        /// The belt visual is the belt item's prefab, which another add-on registers in the object
+        /// database; Priority.Last lets those registrations run first.
+        /// </summary>
+        [HarmonyPatch(typeof(ObjectDB), "Awake")]
+        [HarmonyPostfix]
+        [HarmonyPriority(Priority.Last)]
+        private static void RegisterBeltVisualPrefab(ObjectDB __instance)
+        {
+            ThermalBeltVisualSystem.RegisterVisualPrefab(__instance.GetItemPrefab(ThermalBeltVisualSystem.BeltVisualPrefabHash));
+        }
+
+        /// <summary>
         /// Covers players spawned from a prefab that lacked the controller; the component check
         /// keeps a second copy from being added.
         /// </summary>

@@ -81,6 +81,7 @@ public partial class FejdStartup
         player.m_animator = animator;
         player.m_zanim = prefab.GetComponent<ZSyncAnimation>();
         player.m_visEquipment = vis;
+        AddPlayerBody(player, visual, vis);
         HostLoop.MakePrefab(prefab);
     }
 

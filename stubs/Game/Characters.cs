@@ -38,7 +38,7 @@ public partial class Player : Humanoid
     public bool m_attack, m_attackHold, m_secondaryAttack, m_block, m_blocking, m_jump, m_crouch, m_run, m_dodge;
     private long m_playerID;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_skills = GetComponent<Skills>();
         m_nview = GetComponent<ZNetView>();

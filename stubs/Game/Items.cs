@@ -31,6 +31,7 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public GameObject m_dropPrefab;
+        public bool m_equipped;
     }
 
     public ItemData m_itemData = new ItemData();

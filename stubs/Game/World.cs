@@ -9,7 +9,7 @@ public partial class FejdStartup : MonoBehaviour
     public static FejdStartup instance;
     public GameObject m_playerPrefab;
 
-    private void Awake()
+    public void Awake()
     {
         instance = this;
         if (m_playerPrefab == null) m_playerPrefab = BuildPlayerPrefab();

@@ -70,6 +70,9 @@ namespace UnityEngine
         /// <summary>Sets the graphics device the machine reports (Null for a headless server).</summary>
         public static void SetGraphicsDevice(Rendering.GraphicsDeviceType device) => SystemInfo.s_graphicsDeviceType = device;
 
+        /// <summary>Sets whether the mesh's data can be read on the CPU (as its import settings would).</summary>
+        public static void SetMeshReadable(Mesh mesh, bool readable) => mesh.m_isReadable = readable;
+
         internal static bool IsHeld(KeyCode key) => s_held.Contains(key);
         internal static bool WentDown(KeyCode key) => s_down.Contains(key);
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's rendering: Renderer, MeshRenderer, Mesh and BoneWeight, Material,
+// Stand-in for the Unity engine's rendering: Renderer, MeshRenderer, SkinnedMeshRenderer, Mesh and BoneWeight, Material,
 // Shader, Light, SystemInfo and UnityEngine.Rendering.GraphicsDeviceType. Nothing is drawn: these
 // components and assets hold the values written to them and give them back.
 using System;
@@ -59,6 +59,11 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
     }
 
     public struct BoneWeight
