@@ -51,7 +51,7 @@ namespace Cytanix
             {
                 string[] parts = entry.Split('=');
                 int[] bones = parts.Length == 2
-                    ? parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(bone => int.TryParse(bone.Trim(), out int index) ? index : -1).ToArray()
+                    ? parts[1].Split(',').Where(bone => !string.IsNullOrWhiteSpace(bone)).Select(bone => int.TryParse(bone.Trim(), out int index) ? index : -1).ToArray()
                     : new int[0];
                 if (string.IsNullOrWhiteSpace(parts[0]) || bones.Length == 0 || bones.Any(bone => bone < 0))
                 {
