@@ -106,21 +106,21 @@ namespace Cytanix
         {
             _serverConfigLocked = config("1 - General", "Lock Configuration", Toggle.On,
                 "If on, the configuration is locked and can be changed by server admins only.");
-            _ = ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
+            ConfigSync.AddLockingConfigEntry(_serverConfigLocked);
             _serverConfigLocked.SettingChanged += (_, _) => RefreshAdditionalConfigSyncLocks();
             RegisterAdditionalConfigSync(PieceManager.BuildPiece.ConfigSync);
 
             PilotingSkill.Initialize();
             JetpackSkill.Initialize();
             RifleAnimationSystem.Initialize(
-                config("3 - Rifle Animations", "Enable Rifle Animations", Toggle.On,
+                config("2 - Rifle Animations", "Enable Rifle Animations", Toggle.On,
                     "If on, the listed rifles use the rifle upper-body animations."),
-                config("3 - Rifle Animations", "Additional Rifle Prefabs", "",
+                config("2 - Rifle Animations", "Additional Rifle Prefabs", "",
                     "More weapon prefab names that count as rifles, separated by comma, semicolon, tab or new line."),
-                config("3 - Rifle Animations", "Excluded Rifle Prefabs", "",
+                config("2 - Rifle Animations", "Excluded Rifle Prefabs", "",
                     "Weapon prefab names that never count as rifles, even built-in ones; same separators."));
             StarWarsBodyHiding.Initialize(
-                config("4 - Body Hiding", "Hidden Body Bones", "",
+                config("3 - Body Hiding", "Hidden Body Bones", "",
                     "Body-mesh bones each armour prefab hides while equipped, as PrefabName=1,2,3; Other=4 (entries separated by semicolon or new line)."));
 
             Buildingpieces.Register();

@@ -22,7 +22,7 @@ public class ArmourTests : IDisposable
 
     private Player Local => _game.LocalPlayer;
     private VisEquipment Vis => Local.m_visEquipment;
-    private ConfigEntry<string> Bones => _game.Plugin.Config.TryGetEntry("4 - Body Hiding", "Hidden Body Bones", out ConfigEntry<string> e) ? e : throw new KeyNotFoundException();
+    private ConfigEntry<string> Bones => _game.Plugin.Config.TryGetEntry("3 - Body Hiding", "Hidden Body Bones", out ConfigEntry<string> e) ? e : throw new KeyNotFoundException();
     private static int Hash(string name) => name.GetStableHashCode();
     private static Transform Child(Component root, string name) => root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 

@@ -35,7 +35,7 @@ public class RifleTests : IDisposable
     private static string RoleAndMask(Player p) => Field<Role>(Ctl(p), "_currentUpperRole") + "/" + Field<object>(Ctl(p), "_customMaskMode");
     private static int Zdo(Player p) => p.m_nview.GetZDO().GetInt("VOR_RifleAnimWeaponHash_AOC_V1");
     private static bool Near(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-4f;
-    private ConfigEntry<T> Entry<T>(string key) => _game.Plugin.Config.TryGetEntry("3 - Rifle Animations", key, out ConfigEntry<T> e) ? e : throw new KeyNotFoundException(key);
+    private ConfigEntry<T> Entry<T>(string key) => _game.Plugin.Config.TryGetEntry("2 - Rifle Animations", key, out ConfigEntry<T> e) ? e : throw new KeyNotFoundException(key);
     private bool Logged(int mark, string level, string text) => _game.LogSince(mark).Any(l => l.StartsWith(level) && l.Contains(text));
 
     /// <summary>A weapon item whose prefab (with an "attach" visual, as art holds it) is in the object database.</summary>
