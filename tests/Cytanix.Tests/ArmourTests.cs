@@ -36,14 +36,6 @@ public class ArmourTests : IDisposable
         return item;
     }
 
-    private static void WakeObjectDB()
-    {
-        GameObject go = new GameObject("ObjectDB");
-        go.SetActive(false);
-        go.AddComponent<ObjectDB>().m_items.AddRange(ObjectDB.instance.m_items);
-        go.SetActive(true);
-    }
-
     /// <summary>What the belt add-on's art holds: the belt item (its visual with belt_base and three detonators) and the detonator item, in the object database.</summary>
     private static GameObject RegisterBelt()
     {
@@ -54,7 +46,7 @@ public class ArmourTests : IDisposable
         GameObject bomb = new GameObject(Bomb, typeof(ItemDrop));
         new GameObject("attach").transform.SetParent(bomb.transform, false);
         ObjectDB.instance.m_items.AddRange(new[] { HostLoop.MakePrefab(belt), HostLoop.MakePrefab(bomb) });
-        WakeObjectDB();
+        GameFixture.WakeObjectDB();
         return belt;
     }
 
@@ -110,7 +102,7 @@ public class ArmourTests : IDisposable
         for (int i = 0; i < _bodies.Length; i++) Vis.m_models[i].m_mesh = _bodies[i];
         Vis.m_modelIndex = 0;
         Vis.SetBackEquipped(0, 0);
-        if (ObjectDB.instance.m_items.RemoveAll(i => i.name == Belt.BeltVisualPrefabName || i.name == Bomb) > 0) WakeObjectDB();
+        if (ObjectDB.instance.m_items.RemoveAll(i => i.name == Belt.BeltVisualPrefabName || i.name == Bomb) > 0) GameFixture.WakeObjectDB();
         foreach (Player remote in _remotes) Object.Destroy(remote.gameObject);
         HostLoop.Step();
     }

@@ -28,6 +28,15 @@ namespace Cytanix.Tests
         public CytanixPlugin Plugin => (CytanixPlugin)Chainloader.PluginInfos["Norvalio.Cytanix"].Instance;
         public string ConfigPath => Path.Combine(ConfigFolder, "Norvalio.Cytanix.cfg");
 
+        /// <summary>A world load: the game's object database wakes again with the items it holds.</summary>
+        public static void WakeObjectDB()
+        {
+            UnityEngine.GameObject go = new UnityEngine.GameObject("ObjectDB");
+            go.SetActive(false);
+            go.AddComponent<ObjectDB>().m_items.AddRange(ObjectDB.instance.m_items);
+            go.SetActive(true);
+        }
+
         public List<string> LogSince(int mark) { lock (Log) return Log.Skip(mark).ToList(); }
         public int LogMark() { lock (Log) return Log.Count; }
     }

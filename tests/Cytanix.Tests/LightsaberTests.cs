@@ -25,14 +25,6 @@ namespace Cytanix.Tests
 
         private static GameObject Prefab(string name) => HostLoop.MakePrefab(new GameObject(name));
 
-        private static void WakeObjectDB()
-        {
-            GameObject go = new GameObject("ObjectDB");
-            go.SetActive(false);
-            go.AddComponent<ObjectDB>().m_items.AddRange(ObjectDB.instance.m_items);
-            go.SetActive(true);
-        }
-
         [Fact]
         public void Colours_AppliedWhenTheDatabaseWakesAndTheZoneStarts_OnceAndNotHeadless()
         {
@@ -48,7 +40,7 @@ namespace Cytanix.Tests
             Material core = Part(darksaber, "blade2", Material("core", "_Color", "_EmissionColor")).GetComponent<Renderer>().sharedMaterials[0];
             Material glow = Part(darksaber, "bladeGlow", Material("glow", "_EmissionColor")).GetComponent<Renderer>().sharedMaterials[0];
 
-            WakeObjectDB();
+            GameFixture.WakeObjectDB();
 
             Assert.Equal(1.6f + 0.68f * 3.2f * 0.44f, known.GetColor("_Color").g, 4);
             Assert.Equal(1.1f + 0.68f * 5.5f * 0.44f, known.GetColor("_EmissionColor").g, 4);
@@ -82,7 +74,7 @@ namespace Cytanix.Tests
             {
                 GameObject other = Prefab("SUN_SableRojo");
                 GameObject otherBlade = Part(other, "blade", Material("BladeMat", "_Color"));
-                WakeObjectDB();
+                GameFixture.WakeObjectDB();
                 Assert.Equal("BladeMat", otherBlade.GetComponent<Renderer>().sharedMaterials[0].name);
                 Assert.Null(otherBlade.transform.Find("StarwarsBladeLight"));
             }

@@ -133,16 +133,6 @@ namespace Cytanix.Tests
             return hammer.GetComponent<ItemDrop>();
         }
 
-        /// <summary>A world load: the game's object database wakes again with the items it holds.</summary>
-        private static void WakeObjectDB()
-        {
-            GameObject go = new GameObject("ObjectDB");
-            go.SetActive(false);
-            ObjectDB db = go.AddComponent<ObjectDB>();
-            db.m_items.AddRange(ObjectDB.instance.m_items);
-            go.SetActive(true);
-        }
-
         // ---- jobs ----
 
         [Fact]
@@ -150,7 +140,7 @@ namespace Cytanix.Tests
         {
             ItemDrop hammer = EnsureHammer();
             int mark = _game.LogMark();
-            WakeObjectDB();
+            GameFixture.WakeObjectDB();
 
             PieceTable table = hammer.m_itemData.m_shared.m_buildPieces;
             Assert.Equal(18, table.m_pieces.Count);
@@ -173,7 +163,7 @@ namespace Cytanix.Tests
         public void PieceSettings_CostsAndStationInTheCfg_AnEditReachesThePiece_LockFollows()
         {
             EnsureHammer();
-            WakeObjectDB();
+            GameFixture.WakeObjectDB();
             string cfg = File.ReadAllText(_game.ConfigPath);
             Assert.Contains("[STA Slave Patrol Craft]", cfg);
             Assert.Contains("Crafting Costs = Iron:45:True,BlackMetal:30:True,ORV_Plastoide:45:True,STA_Energybatery:160:True", cfg);
