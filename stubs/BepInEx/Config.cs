@@ -38,32 +38,9 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
+    /// <summary>The add-on passes descriptions' acceptable values through but declares none.</summary>
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
-        public override object Clamp(object value) => MaxValue.CompareTo(value) < 0 ? MaxValue : MinValue.CompareTo(value) > 0 ? MinValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues.FirstOrDefault();
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
     public abstract class ConfigEntryBase
@@ -92,19 +69,13 @@ namespace BepInEx.Configuration
             catch (Exception ex) { Logging.Logger.LogSource.LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {ex.Message}; Value: {value}"); }
         }
 
-        protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-
         internal void WriteDescription(StreamWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
                 writer.WriteLine("## " + Description.Description.Replace("\n", "\n## "));
             writer.WriteLine("# Setting type: " + SettingType.Name);
             writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
-            if (Description.AcceptableValues != null)
-                writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            else if (SettingType.IsEnum)
+            if (SettingType.IsEnum)
                 writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
         }
     }
@@ -118,7 +89,7 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
         {
-            m_value = ClampValue(defaultValue);
+            m_value = defaultValue;
         }
 
         public T Value
@@ -126,21 +97,14 @@ namespace BepInEx.Configuration
             get => m_value;
             set
             {
-                value = ClampValue(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public class ConfigFile
@@ -155,8 +119,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] => m_entries[key];
         public ICollection<ConfigDefinition> Keys => m_entries.Keys;
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -225,7 +187,6 @@ namespace BepInEx.Configuration
                     else m_orphans[definition] = value;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -255,12 +216,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
-        {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
-            if (SaveOnConfigSet) Save();
-        }
     }
 
     public struct KeyboardShortcut
@@ -275,23 +230,13 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey => m_keys != null && m_keys.Length > 0 ? m_keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => m_keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
-
-        public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", m_keys);
-
-        public static KeyboardShortcut Deserialize(string str)
-        {
-            KeyCode[] keys = str.Split(new[] { '+', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(k => Enum.TryParse(k, true, out KeyCode code) ? code : KeyCode.None)
-                .Where(k => k != KeyCode.None).ToArray();
-            return keys.Length == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
-        }
     }
 
     public static class TomlTypeConverter
     {
         public static bool CanConvert(Type type)
             => type == typeof(string) || type == typeof(bool) || type.IsEnum || type == typeof(int) || type == typeof(float)
-               || type == typeof(double) || type == typeof(long) || type == typeof(KeyboardShortcut);
+               || type == typeof(double) || type == typeof(long);
 
         public static string ConvertToString(object value, Type type)
         {
@@ -300,7 +245,6 @@ namespace BepInEx.Configuration
                 case null: return "";
                 case string s: return s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t");
                 case bool b: return b ? "true" : "false";
-                case KeyboardShortcut k: return k.ToString();
                 case IFormattable f when !type.IsEnum: return f.ToString(null, CultureInfo.InvariantCulture);
                 default: return value.ToString();
             }
@@ -311,7 +255,6 @@ namespace BepInEx.Configuration
             if (type == typeof(string)) return value.Replace("\\t", "\t").Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\\\", "\\");
             if (type == typeof(bool)) return bool.Parse(value);
             if (type.IsEnum) return Enum.Parse(type, value, true);
-            if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(value);
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
     }

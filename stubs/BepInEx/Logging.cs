@@ -21,7 +21,6 @@ namespace BepInEx.Logging
 
     public static class Logger
     {
-        public static ICollection<ManualLogSource> Sources { get; } = new List<ManualLogSource>();
         internal static ManualLogSource LogSource { get; } = CreateLogSource("BepInEx");
 
         /// <summary>Raised for every line written, with the source, level and text.</summary>
@@ -30,7 +29,6 @@ namespace BepInEx.Logging
         public static ManualLogSource CreateLogSource(string sourceName)
         {
             ManualLogSource source = new ManualLogSource(sourceName);
-            Sources.Add(source);
             return source;
         }
 

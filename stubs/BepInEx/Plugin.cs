@@ -30,7 +30,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
     }
@@ -45,7 +44,7 @@ namespace BepInEx
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute.");
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this, Location = GetType().Assembly.Location };
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
             Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
@@ -119,18 +118,18 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject s_managerObject;
 
         /// <summary>Creates every plug-in class of the assembly on the manager object, so that their Awake runs.</summary>
         public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly)
         {
-            ManagerObject ??= new GameObject("BepInEx_Manager");
+            s_managerObject ??= new GameObject("BepInEx_Manager");
             List<BaseUnityPlugin> loaded = new List<BaseUnityPlugin>();
             foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null))
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                 Logger.LogSource.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                loaded.Add((BaseUnityPlugin)ManagerObject.AddComponent(type));
+                loaded.Add((BaseUnityPlugin)s_managerObject.AddComponent(type));
             }
             return loaded;
         }

@@ -21,7 +21,6 @@ public partial class Humanoid : Character
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public static readonly List<Player> s_players = new List<Player>();
     private static long s_nextPlayerID = 1000;
     public Skills m_skills;
     public ZNetView m_nview;
@@ -33,9 +32,7 @@ public partial class Player : Humanoid
     public Transform m_attachPoint;
     public Vector3 m_detachOffset;
     public string m_attachAnimation = "";
-    public bool m_attachedToShip;
-    public Vector3 m_moveDir;
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_block, m_blocking, m_jump, m_crouch, m_run, m_dodge;
+    public bool m_attack, m_secondaryAttack, m_block, m_jump, m_crouch;
     private long m_playerID;
 
     public virtual void Awake()
@@ -44,7 +41,6 @@ public partial class Player : Humanoid
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_playerID = s_nextPlayerID++;
-        s_players.Add(this);
     }
 
     protected virtual void LateUpdate()
@@ -62,14 +58,10 @@ public partial class Player : Humanoid
     {
         m_moveDir = movedir;
         m_attack = attack;
-        m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
         m_block = block;
-        m_blocking = blockHold;
         m_jump = jump;
         m_crouch = crouch;
-        m_run = run;
-        m_dodge = dodge;
     }
 
     /// <summary>Uses what the object (or a parent) offers to be used.</summary>
@@ -102,7 +94,6 @@ public partial class Player : Humanoid
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
         m_attachAnimation = attachAnimation;
-        m_attachedToShip = onShip;
         transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
     }
 
@@ -112,7 +103,6 @@ public partial class Player : Humanoid
         if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         m_attached = false;
         m_attachPoint = null;
-        m_attachedToShip = false;
     }
 
     public bool IsAttached() => m_attached;
@@ -136,7 +126,6 @@ public partial class Player : Humanoid
 
     protected virtual void OnDestroy()
     {
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 

@@ -31,25 +31,13 @@ public class ZDO
     public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
 }
 
 /// <summary>A networked object: it gets its ZDO when it wakes in the world (prefabs and ghosts have none).</summary>
@@ -72,9 +60,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>Removes the networked object from the world.</summary>
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
 
-    public void Register(string name, Action<long> handler) => m_rpcs[name] = handler;
     public void Register<T>(string name, Action<long, T> handler) => m_rpcs[name] = handler;
-    public void Register<T, U>(string name, Action<long, T, U> handler) => m_rpcs[name] = handler;
 
     /// <summary>Sends to everyone: in one process, the handler here runs at once.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(0L, method, parameters);

@@ -35,7 +35,6 @@ namespace SkillManager
         public readonly LocalizeKey Name;
         public readonly LocalizeKey Description;
         public bool Configurable = true;
-        public float SkillGainFactor = 1f;
 
         public Skill(string englishName, string icon) : this(englishName, LoadIcon(icon, Assembly.GetCallingAssembly())) { }
 
@@ -65,8 +64,6 @@ namespace SkillManager
             return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
         }
 
-        internal static float GainOf(string name) => s_skills.TryGetValue(FromName(name), out Skill skill) ? skill.SkillGainFactor : 1f;
-
         /// <summary>Makes the skill known to that character's Skills, as the game knows its own skills.</summary>
         internal static Skills.SkillType Register(Character character, string name)
         {
@@ -84,6 +81,6 @@ namespace SkillManager
             => character.GetSkillFactor(Skill.Register(character, name));
 
         public static void RaiseSkill(this Character character, string name, float value = 1f)
-            => character.RaiseSkill(Skill.Register(character, name), value * Skill.GainOf(name));
+            => character.RaiseSkill(Skill.Register(character, name), value);
     }
 }

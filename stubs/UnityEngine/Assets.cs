@@ -20,7 +20,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture => s_white ??= new Texture2D(4, 4) { name = "UnityWhite" };
 
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
 
         /// <summary>Reads the size from a PNG header; false when the data is no PNG.</summary>
         internal bool Load(byte[] data)
@@ -32,8 +31,6 @@ namespace UnityEngine
             return true;
         }
     }
-
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public static class ImageConversion
     {

@@ -11,10 +11,8 @@ namespace UnityEngine
     public static class HostLoop
     {
         private class PendingInvoke { public MonoBehaviour Target; public string Method; public float Due; public float Repeat; }
-        private class Running { public MonoBehaviour Owner; public Coroutine Routine; public float WaitUntil; }
 
         private static readonly List<PendingInvoke> s_invokes = new List<PendingInvoke>();
-        private static readonly List<Running> s_coroutines = new List<Running>();
         private static readonly List<(Object obj, float due)> s_destroy = new List<(Object, float)>();
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
@@ -36,7 +34,6 @@ namespace UnityEngine
             foreach (Behaviour b in ActiveBehaviours())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; b.CallMessage("Start"); }
             RunMessage("Update");
-            RunCoroutines();
             RunMessage("LateUpdate");
             Time.time += dt;
             Time.unscaledTime += dt;
@@ -112,32 +109,6 @@ namespace UnityEngine
                 if (invoke.Repeat > 0f) invoke.Due += invoke.Repeat; else s_invokes.Remove(invoke);
                 invoke.Target.CallMessage(invoke.Method);
             }
-        }
-
-        internal static void AddCoroutine(MonoBehaviour owner, Coroutine c)
-        {
-            Running r = new Running { Owner = owner, Routine = c };
-            s_coroutines.Add(r);
-            Advance(r);
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner, Coroutine c)
-            => s_coroutines.RemoveAll(r => ReferenceEquals(r.Owner, owner) && (c == null || r.Routine == c));
-
-        private static void RunCoroutines()
-        {
-            foreach (Running r in s_coroutines.ToArray())
-            {
-                if (!Object.IsAlive(r.Owner) || !r.Owner.gameObject.activeInHierarchy) { s_coroutines.Remove(r); continue; }
-                if (Time.time + 1e-5f >= r.WaitUntil) Advance(r);
-            }
-        }
-
-        private static void Advance(Running r)
-        {
-            IEnumerator e = r.Routine.m_routine;
-            if (!e.MoveNext()) { s_coroutines.Remove(r); return; }
-            r.WaitUntil = e.Current is WaitForSeconds w ? Time.time + w.m_seconds : 0f;
         }
 
         internal static void ScheduleDestroy(Object obj, float delay) => s_destroy.Add((obj, Time.time + delay));

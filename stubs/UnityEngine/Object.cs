@@ -10,9 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int s_nextId = 1;
@@ -32,7 +29,6 @@ namespace UnityEngine
         private string m_name = "";
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceId;
 
         internal static bool IsAlive(Object o) => (object)o != null && !o.m_destroyed;
@@ -55,13 +51,6 @@ namespace UnityEngine
         {
             if (!IsAlive(obj)) return;
             HostLoop.ScheduleDestroy(obj, t);
-        }
-
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if (!IsAlive(obj)) return;
-            obj.DestroyNow();
         }
 
         internal virtual void DestroyNow() { m_destroyed = true; }
@@ -136,8 +125,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_isAsset && IsAlive(this) && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
 
@@ -244,11 +231,6 @@ namespace UnityEngine
             return s_scene.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         }
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Component c in m_components.ToArray())
-                if (c is MonoBehaviour mb) mb.CallMessage(methodName, value);
-        }
 
         internal override void DestroyNow()
         {
@@ -293,8 +275,6 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? base.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.CompareTag(t);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
@@ -311,7 +291,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.SendMessage(methodName, value, options);
 
         internal virtual void OnAdded() { }
         internal virtual void OnActivated() { }
@@ -374,14 +353,13 @@ namespace UnityEngine
             if (m_awoken) CallMessage("OnDestroy");
         }
 
-        internal void CallMessage(string message, object arg = null)
+        internal void CallMessage(string message)
         {
-            MethodInfo method = Messages.Find(GetType(), message, arg != null);
+            MethodInfo method = Messages.Find(GetType(), message);
             if (method == null) return;
             try
             {
-                object result = method.Invoke(this, method.GetParameters().Length == 1 ? new[] { arg } : null);
-                if (result is IEnumerator routine && this is MonoBehaviour mb) mb.StartCoroutine(routine);
+                method.Invoke(this, null);
             }
             catch (TargetInvocationException ex)
             {
@@ -392,28 +370,20 @@ namespace UnityEngine
 
     internal static class Messages
     {
-        private static readonly Dictionary<(Type, string, bool), MethodInfo> s_cache = new Dictionary<(Type, string, bool), MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> s_cache = new Dictionary<(Type, string), MethodInfo>();
 
         // Messages are found by name whatever their visibility, the most derived first.
-        internal static MethodInfo Find(Type type, string name, bool withArg)
+        internal static MethodInfo Find(Type type, string name)
         {
-            if (s_cache.TryGetValue((type, name, withArg), out MethodInfo cached)) return cached;
+            if (s_cache.TryGetValue((type, name), out MethodInfo cached)) return cached;
             MethodInfo found = null;
             for (Type t = type; t != null && t != typeof(Behaviour) && found == null; t = t.BaseType)
                 found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == (withArg ? 1 : 0))
-                    ?? (withArg ? null : t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                        .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 1 && m.GetParameters()[0].IsOptional));
-            s_cache[(type, name, withArg)] = found;
+                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 0);
+            s_cache[(type, name)] = found;
             return found;
         }
     }
-
-    public class Coroutine { internal IEnumerator m_routine; }
-    public class YieldInstruction { }
-    public class WaitForSeconds : YieldInstruction { internal float m_seconds; public WaitForSeconds(float seconds) { m_seconds = seconds; } }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -426,15 +396,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => HostLoop.CancelInvokes(this, methodName);
         public bool IsInvoking() => HostLoop.HasInvoke(this, null);
         public bool IsInvoking(string methodName) => HostLoop.HasInvoke(this, methodName);
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            Coroutine c = new Coroutine { m_routine = routine };
-            HostLoop.AddCoroutine(this, c);
-            return c;
-        }
-
-
     }
 
     /// <summary>Copies a hierarchy the way Instantiate does, pointing references inside the copy at the copy.</summary>
@@ -460,7 +421,7 @@ namespace UnityEngine
         {
             GameObject copy = new GameObject(source.name, false)
             {
-                layer = source.layer, tag = source.tag, hideFlags = source.hideFlags,
+                layer = source.layer,
             };
             copy.m_activeSelf = source.m_activeSelf;
             if (source.transform.GetType() != typeof(Transform)) copy.AddComponent(source.transform.GetType());
