@@ -12,9 +12,6 @@ namespace Cytanix
     /// </summary>
     public static class JetpackFlight
     {
-        private const string AnimationBundleName = "oldrepublicanimation";
-        private const string AnimationBundleFolder = "assets";
-
         /// <summary>
         /// Base clip name to the flight clip that first stands in for it; Jetpack swaps every mapped
         /// clip to the current pose afterwards.
@@ -57,7 +54,7 @@ namespace Cytanix
         {
             if (s_flightClips == null)
             {
-                AssetBundle bundle = PrefabManager.RegisterAssetBundle(AnimationBundleName, AnimationBundleFolder);
+                AssetBundle bundle = PrefabManager.RegisterAssetBundle(RifleAnimationSystem.AnimationBundleName, RifleAnimationSystem.AnimationBundleFolder);
                 s_flightClips = bundle == null
                     ? new Dictionary<string, AnimationClip>()
                     : bundle.LoadAllAssets<AnimationClip>().Where(c => c.name.StartsWith("Anim_Jetpack_Flight_")).ToDictionary(c => c.name);

@@ -14,8 +14,8 @@ namespace Cytanix
     /// </summary>
     public static class RifleAnimationSystem
     {
-        private const string AnimationBundleName = "oldrepublicanimation";
-        private const string AnimationBundleFolder = "assets";
+        internal const string AnimationBundleName = "oldrepublicanimation";
+        internal const string AnimationBundleFolder = "assets";
 
         private static readonly string[] BuiltInRifles =
         {
