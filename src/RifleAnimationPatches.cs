@@ -60,16 +60,20 @@ namespace Cytanix
 
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetRightHandEquipped))]
         [HarmonyPostfix]
-        private static void AfterRightHandEquipped(VisEquipment __instance, int hash)
+        private static void AfterRightHandEquipped(VisEquipment __instance, int hash, bool __result)
         {
-            ControllerOf(__instance)?.SetRemoteRightHash(hash);
+            RifleAnimationController controller = ControllerOf(__instance);
+            controller?.SetRemoteRightHash(hash);
+            if (__result) controller?.NotifyVisualEquipmentChanged();
         }
 
         [HarmonyPatch(typeof(VisEquipment), nameof(VisEquipment.SetLeftHandEquipped))]
         [HarmonyPostfix]
-        private static void AfterLeftHandEquipped(VisEquipment __instance, int hash)
+        private static void AfterLeftHandEquipped(VisEquipment __instance, int hash, bool __result)
         {
-            ControllerOf(__instance)?.SetRemoteLeftHash(hash);
+            RifleAnimationController controller = ControllerOf(__instance);
+            controller?.SetRemoteLeftHash(hash);
+            if (__result) controller?.NotifyVisualEquipmentChanged();
         }
 
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]

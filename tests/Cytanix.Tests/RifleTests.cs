@@ -259,12 +259,16 @@ public class RifleTests : IDisposable
     public void WeaponOffset_HeldVisualTakesItsCalibrationOverItsOwnPose_NeverStacking()
     {
         EquipLocal();
-        Transform visual = Local.m_visEquipment.m_rightItemInstance.transform;
-        Assert.NotNull(visual.GetComponent<RifleVisualCalibrationAnchor>());
+        Player remote = Remote();
+        remote.m_visEquipment.SetRightHandEquipped(Hash("STA_E11BLASTER"));
         for (int pass = 0; pass < 2; pass++)
         {
-            Assert.True(Near(new Vector3(0.12f, 0.205f, 0.38f), visual.localPosition) && Near(Vector3.one * 0.33f, visual.localScale));
-            Assert.True(Quaternion.Angle(Quaternion.Euler(35f, -14f, -24f), visual.localRotation) < 0.01f);
+            foreach (Transform visual in new[] { Local.m_visEquipment.m_rightItemInstance.transform, remote.m_visEquipment.m_rightItemInstance.transform })
+            {
+                Assert.NotNull(visual.GetComponent<RifleVisualCalibrationAnchor>());
+                Assert.True(Near(new Vector3(0.12f, 0.205f, 0.38f), visual.localPosition) && Near(Vector3.one * 0.33f, visual.localScale));
+                Assert.True(Quaternion.Angle(Quaternion.Euler(35f, -14f, -24f), visual.localRotation) < 0.01f);
+            }
             HostLoop.Steps(15);
         }
     }
