@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's assets: Texture2D, Sprite, Resources and AssetBundle. A placeholder
-// asset bundle is a text file, one asset a line: "Type name [component types...]" (see README).
+// asset bundle is a text file, one asset a line: "Type name [component types...]" (see README);
+// "GameObject Root/child [component types...]" adds a child object to the prefab Root.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,6 +74,13 @@ namespace UnityEngine
             {
                 string[] parts = raw.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length < 2 || parts[0].StartsWith("#")) continue;
+                string[] path = parts[1].Split('/', 2);
+                if (parts[0] == nameof(GameObject) && path.Length == 2)
+                {
+                    // "Root/child": a child object of a prefab named on an earlier line.
+                    MakePrefab(path[1], parts.Skip(2)).transform.SetParent(bundle.LoadAsset<GameObject>(path[0]).transform, false);
+                    continue;
+                }
                 Object asset = parts[0] == nameof(GameObject) ? MakePrefab(parts[1], parts.Skip(2)) : MakeAsset(parts[0], parts[1]);
                 if (asset != null) bundle.m_assets.Add(asset);
             }

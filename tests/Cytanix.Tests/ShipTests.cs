@@ -71,7 +71,7 @@ namespace Cytanix.Tests
             {
                 foreach (string root in new[] { "collider_ground", "collider_flight", "smallboat_colliders" })
                     Child(Child(prefab, root), "hull", typeof(BoxCollider)).GetComponent<BoxCollider>().size = new Vector3(4f, 2f, 8f);
-                foreach (string anchor in new[] { "ControlGui", "ControlGui_ground", "ControlGui_flight", "controls", "control_attach", "control_attach_ground", "control_attach_flight" })
+                foreach (string anchor in new[] { "ControlGui", "ControlGui_ground", "ControlGui_flight", "control_attach", "control_attach_ground", "control_attach_flight" })
                     Child(prefab, anchor);
                 prefab.transform.Find("control_attach_ground").localPosition = new Vector3(0f, 6f, 1f);
                 prefab.transform.Find("control_attach_flight").localPosition = new Vector3(0f, 23f, 1f);
@@ -448,6 +448,24 @@ namespace Cytanix.Tests
             HostLoop.Step();
             Assert.False(flightVisual.enabled);
             Assert.True(ship.transform.Find("visual_ground").GetComponent<Renderer>().enabled);
+        }
+
+        [Fact]
+        public void PlaceholderSlave_TheHelmIsItsControlsChild_FlownAndLandedItStaysWhereItLanded()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("STA_SLAVE");
+            Ship ship = UnityEngine.Object.Instantiate(prefab, new Vector3(40f, ZoneSystem.instance.m_groundHeight, 0f), Quaternion.identity).GetComponent<Ship>();
+            HostLoop.Steps(2);
+            Assert.Equal("controls", ship.m_shipControlls.name);
+            TakeHelmAt(ship);
+            Tap(KeyCode.F);
+            Hold(KeyCode.W, 60);
+            float flown = ship.transform.position.z;
+            Assert.True(flown > 10f);
+            Tap(KeyCode.F);
+            HostLoop.Steps(5);
+            Assert.False(ship.GetComponent<ShipFlight>().IsFlying());
+            Assert.True(ship.transform.position.z >= flown, $"z {ship.transform.position.z} after landing at {flown}");
         }
 
         [Fact]
