@@ -130,9 +130,9 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        private static readonly DateTime s_processStart = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+        private static readonly DateTime s_processStart = System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime();
         /// <summary>Real time since the process started, as the engine's; it moves within a step.</summary>
-        public static float realtimeSinceStartup => (float)(DateTime.Now - s_processStart).TotalSeconds;
+        public static float realtimeSinceStartup => (float)(DateTime.UtcNow - s_processStart).TotalSeconds;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }

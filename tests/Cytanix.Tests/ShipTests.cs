@@ -88,9 +88,10 @@ namespace Cytanix.Tests
             return prefab;
         }
 
-        private Ship Spawn(string name, float x = 40f)
+        /// <summary>A ship from its registered prefab, with the art a test adds unless <paramref name="art"/> is false.</summary>
+        private Ship Spawn(string name, float x = 40f, bool art = true)
         {
-            GameObject go = UnityEngine.Object.Instantiate(Prefab(name), new Vector3(x, ZoneSystem.instance.m_groundHeight, 0f), Quaternion.identity);
+            GameObject go = UnityEngine.Object.Instantiate(art ? Prefab(name) : ZNetScene.instance.GetPrefab(name), new Vector3(x, ZoneSystem.instance.m_groundHeight, 0f), Quaternion.identity);
             HostLoop.Steps(2);
             return go.GetComponent<Ship>();
         }
@@ -453,9 +454,7 @@ namespace Cytanix.Tests
         [Fact]
         public void PlaceholderSlave_TheHelmIsItsControlsChild_FlownAndLandedItStaysWhereItLanded()
         {
-            GameObject prefab = ZNetScene.instance.GetPrefab("STA_SLAVE");
-            Ship ship = UnityEngine.Object.Instantiate(prefab, new Vector3(40f, ZoneSystem.instance.m_groundHeight, 0f), Quaternion.identity).GetComponent<Ship>();
-            HostLoop.Steps(2);
+            Ship ship = Spawn("STA_SLAVE", art: false);
             Assert.Equal("controls", ship.m_shipControlls.name);
             TakeHelmAt(ship);
             Tap(KeyCode.F);
