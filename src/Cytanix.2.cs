@@ -242,6 +242,7 @@ namespace Cytanix
         private Renderer[] m_groundRenderers;
         private Renderer[] m_flightRenderers;
         private bool m_worldVisualsInitialized;
+        private bool m_toggleFlightPressed;
 
         private void Awake()
         {
@@ -267,6 +268,10 @@ namespace Cytanix
         /// </summary>
         private void FixedUpdate()
         {
+            // The press latched by Update counts for this physics step only, so a press made
+            // while not piloting never toggles later.
+            bool toggleFlightPressed = m_toggleFlightPressed;
+            m_toggleFlightPressed = false;
             ResolveBody();
 
             if (m_ship == null || m_body == null || m_nview == null || !m_nview.IsValid())
@@ -338,7 +343,7 @@ namespace Cytanix
 
             // Toggling writes the ZDO first (SetFlightMode), so the next step's sync sees a
             // matching value and does not flip the state back.
-            if (Input.GetKeyDown(ToggleFlightKey))
+            if (toggleFlightPressed)
             {
                 SetFlightMode(!m_flying, true);
             }
@@ -356,6 +361,15 @@ namespace Cytanix
             {
                 ApplyFlight();
             }
+        }
+
+        /// <summary>
+        /// Key-down holds for one frame, which may run no physics step or several, so the toggle
+        /// is read here and used once by the next FixedUpdate.
+        /// </summary>
+        private void Update()
+        {
+            m_toggleFlightPressed |= Input.GetKeyDown(ToggleFlightKey);
         }
 
         private bool ShouldExitControl()

@@ -3058,11 +3058,14 @@ namespace Cytanix
                 // Melee must own the vanilla controller completely while it attacks.
                 // Destroy the rifle graph before the vanilla base state arrives.
                 CancelInvoke(nameof(EnforceAoc));
-                DestroyUpperBodyGraph(true, reason);
+                CapturePlayableStateForNativeHandoff(out AnimatorStateInfo[] states, out float[] weights);
+                DestroyUpperBodyGraph(false, reason);
                 if (_animator != null && _rifleAoc != null && _animator.runtimeAnimatorController == _rifleAoc && _baseController != null)
                 {
                     _animator.runtimeAnimatorController = _baseController;
                 }
+                // Assigning the controller resets the Animator, so the captured pose is replayed after the swap.
+                ReplayStateOnNativeAnimator(states, weights);
             }
             else if (_rifleActive)
             {

@@ -301,8 +301,8 @@ namespace Cytanix
             private readonly Transform m_groundAnchor;
             private readonly Transform m_flightAnchor;
             /// <summary>
-            /// The world pose is captured at Awake time; the ground fallback restores that world
-            /// pose, not a local pose, so it assumes the ship has not moved since.
+            /// The local pose is captured at Awake time; the ground fallback restores it relative
+            /// to the target's parent, so it holds wherever the ship has moved since.
             /// </summary>
             private readonly Vector3 m_originalPosition;
             private readonly Quaternion m_originalRotation;
@@ -312,8 +312,8 @@ namespace Cytanix
                 m_target = target;
                 m_groundAnchor = groundAnchor;
                 m_flightAnchor = flightAnchor;
-                m_originalPosition = target.position;
-                m_originalRotation = target.rotation;
+                m_originalPosition = target.localPosition;
+                m_originalRotation = target.localRotation;
             }
 
             public Transform Target => m_target;
@@ -332,7 +332,8 @@ namespace Cytanix
                 }
                 else if (!flying)
                 {
-                    m_target.SetPositionAndRotation(m_originalPosition, m_originalRotation);
+                    m_target.localPosition = m_originalPosition;
+                    m_target.localRotation = m_originalRotation;
                 }
             }
         }

@@ -435,14 +435,13 @@ namespace Cytanix
                 m_cachedVanillaObjects.Add(go);
             }
 
-            if (!m_hiddenVanillaObjects.Contains(go))
+            if (go.activeSelf && !m_hiddenVanillaObjects.Contains(go))
             {
                 m_hiddenVanillaObjects.Add(go);
             }
 
-            // Only objects active at the time are switched off, but every matched object is
-            // recorded and later set active again on restore, even one that was inactive when
-            // found.
+            // Only objects active at the time are switched off and recorded, so restore sets
+            // active again only what this component hid.
             if (go.activeSelf)
             {
                 go.SetActive(false);
@@ -470,7 +469,7 @@ namespace Cytanix
                     continue;
                 }
 
-                if (!m_hiddenVanillaObjects.Contains(go))
+                if (go.activeSelf && !m_hiddenVanillaObjects.Contains(go))
                 {
                     m_hiddenVanillaObjects.Add(go);
                 }

@@ -366,7 +366,8 @@ namespace Cytanix
             }
 
             var parent = GetVisualParent();
-            if (m_visualInstance.transform.parent == parent)
+            // A reused belt stays on the bone the equipment system attached it to.
+            if (!m_ownsVisualInstance || m_visualInstance.transform.parent == parent)
             {
                 return;
             }
@@ -417,9 +418,9 @@ namespace Cytanix
             }
 
             var root = belt;
-            // Walks up to the direct child of the parent that contains belt_base, so the whole
-            // visual root is taken.
-            while (root.parent != null && root.parent != parent)
+            // Walks up from belt_base to the first transform that also holds a detonator, so the
+            // belt visual is taken and not the bone or armature it is attached under.
+            while (root.parent != null && root.parent != parent && FindChild(root, "ThermalDetonator1") == null)
             {
                 root = root.parent;
             }

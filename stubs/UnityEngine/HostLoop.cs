@@ -21,16 +21,19 @@ namespace UnityEngine
         /// <summary>Work queued from other threads or libraries, run after the invokes of each step.</summary>
         internal static event Action AfterInvokes;
 
-        /// <summary>Runs one frame: FixedUpdate, Update and LateUpdate on every enabled behaviour, then due invokes and queued calls; time advances by dt.</summary>
-        public static void Step(float dt = 0.02f)
+        /// <summary>Runs one frame: FixedUpdate (fixedSteps times, as a frame may run no physics step or several), Update and LateUpdate on every enabled behaviour, then due invokes and queued calls; time advances by dt.</summary>
+        public static void Step(float dt = 0.02f, int fixedSteps = 1)
         {
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             s_down.Clear(); s_down.UnionWith(s_pressedThisStep); s_pressedThisStep.Clear();
 
-            RunMessage("FixedUpdate");
-            Physics.Simulate(dt);
-            Time.fixedTime += dt;
+            for (int i = 0; i < fixedSteps; i++)
+            {
+                RunMessage("FixedUpdate");
+                Physics.Simulate(dt);
+                Time.fixedTime += dt;
+            }
             foreach (Behaviour b in ActiveBehaviours())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; b.CallMessage("Start"); }
             RunMessage("Update");

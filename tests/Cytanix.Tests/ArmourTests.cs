@@ -238,8 +238,10 @@ public class ArmourTests : IDisposable
         HostLoop.Steps(20);
         Assert.Single(_game.LogSince(mark), l => l.StartsWith("Warning") && l.Contains($"No encontre el prefab visual '{Belt.BeltVisualPrefabName}'"));
 
-        GameObject attached = new GameObject("OtherBelt");
-        attached.transform.SetParent(remote.m_visual.transform, false);
+        GameObject armature = new GameObject("Armature"), attached = new GameObject("OtherBelt");
+        armature.transform.SetParent(remote.m_visual.transform, false);
+        attached.transform.SetParent(new GameObject("Hips").transform, false);
+        attached.transform.parent.SetParent(armature.transform, false);
         foreach (string name in new[] { "belt_base", "ThermalDetonator1", "ThermalDetonator2", "ThermalDetonator3" })
             new GameObject(name).transform.SetParent(attached.transform, false);
         SetZdo(remote, 1, 2);
@@ -247,6 +249,10 @@ public class ArmourTests : IDisposable
         Assert.Null(Child(remote, Belt.BeltVisualPrefabName + "_runtime"));
         SetZdo(remote, 0, 2);
         Assert.False(attached.activeSelf);
+        Assert.True(armature.activeSelf);
+        SetZdo(remote, 1, 3);
+        Assert.True(attached.activeSelf);
+        Assert.Equal("Hips", attached.transform.parent.name);
     }
 
     [Fact]

@@ -97,6 +97,7 @@ public class RifleTests : IDisposable
         Entry<string>("Additional Rifle Prefabs").Value = Entry<string>("Excluded Rifle Prefabs").Value = "";
         Local.m_dead = false;
         Local.m_animator.avatar = _avatar;
+        RifleAnimationSystem.ResumeAfterExternalAnimation(Local);
         Local.UnequipItem(Local.m_rightItem);
         Local.UnequipItem(Local.m_leftItem);
         Local.m_animator.Play("None", 1);
@@ -442,9 +443,11 @@ public class RifleTests : IDisposable
         Assert.Same(aoc, RifleAnimationSystem.UnwrapRifleOverride(null, aoc));
         Assert.Same(BaseController, RifleAnimationSystem.UnwrapRifleOverride(Local, BaseController));
 
+        Body("Jump Loop", 4f);
         RifleAnimationSystem.SuspendForExternalAnimation(Local);
         Assert.Same(BaseController, Local.m_animator.runtimeAnimatorController);
         Assert.False(Graph(Local));
+        Assert.True(Local.m_animator.GetCurrentAnimatorStateInfo(0).IsName("Jump Loop"));
         HostLoop.Steps(60);
         Assert.Same(BaseController, Local.m_animator.runtimeAnimatorController);
 

@@ -235,7 +235,11 @@ namespace Cytanix.Tests
             Assert.False(flying.enabled);
             Assert.Equal(RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ, ship.m_body.constraints);
 
-            Tap(KeyCode.F);
+            // A press counts once, in a frame that runs no physics step too.
+            HostLoop.Press(KeyCode.F);
+            HostLoop.Step(0.01f, fixedSteps: 0);
+            HostLoop.Release(KeyCode.F);
+            HostLoop.Step();
             Assert.True(flight.IsFlying());
             Assert.True(ship.GetComponent<ZNetView>().GetZDO().GetBool(FlightModeHash));
             Assert.Equal("<color=orange>Modo vuelo activado</color>", LastMessage());
@@ -272,7 +276,10 @@ namespace Cytanix.Tests
             Assert.InRange(ship.m_body.linearVelocity.magnitude, 0f, 0.5f);
 
             TakeHelmAt(ship);
-            Tap(KeyCode.F);
+            HostLoop.Press(KeyCode.F);
+            HostLoop.Step(fixedSteps: 2);
+            HostLoop.Release(KeyCode.F);
+            HostLoop.Step();
             Assert.False(flight.IsFlying());
             Assert.Equal("<color=yellow>Modo vuelo desactivado</color>", LastMessage());
             Assert.True(ship.m_body.useGravity);
@@ -441,6 +448,7 @@ namespace Cytanix.Tests
             Assert.False(flightVisual.enabled);
 
             Tap(KeyCode.F);
+            HostLoop.Step();
             Assert.True(groundColliders.activeSelf);
             Assert.Equal(guiGround, gui.position);
             Assert.Equal(ship.transform.Find("control_attach_ground").position, attach.position);
@@ -456,6 +464,9 @@ namespace Cytanix.Tests
         {
             Ship ship = Spawn("STA_SLAVE", art: false);
             Assert.Equal("controls", ship.m_shipControlls.name);
+            // Like the placeholder, the helm has no ground anchor (an earlier test may have given the prefab one).
+            Transform groundAnchor = ship.transform.Find("control_attach_ground");
+            if (groundAnchor != null) UnityEngine.Object.Destroy(groundAnchor.gameObject);
             TakeHelmAt(ship);
             Tap(KeyCode.F);
             Hold(KeyCode.W, 60);
@@ -465,6 +476,7 @@ namespace Cytanix.Tests
             HostLoop.Steps(5);
             Assert.False(ship.GetComponent<ShipFlight>().IsFlying());
             Assert.True(ship.transform.position.z >= flown, $"z {ship.transform.position.z} after landing at {flown}");
+            AssertNear(Vector3.zero, ship.m_shipControlls.transform.localPosition);
         }
 
         [Fact]
@@ -521,6 +533,9 @@ namespace Cytanix.Tests
         [Fact]
         public void FlightHud_WidgetForThePilot_DraggableInEditMode_VanillaShipHudHidden()
         {
+            GameObject sailIcon = new GameObject("SailIcon");
+            sailIcon.transform.SetParent(Hud.instance.m_rootObject.transform, false);
+            sailIcon.SetActive(false);
             Ship ship = TakeHelm("STA_Razor");
             HostLoop.Step();
             Transform hud = Hud.instance.transform;
@@ -557,6 +572,8 @@ namespace Cytanix.Tests
             HostLoop.Step();
             Assert.Null(hud.Find("VOR_ShipFlightHUD"));
             Assert.True(Hud.instance.m_shipHudRoot.activeSelf);
+            Assert.False(sailIcon.activeSelf);
+            UnityEngine.Object.Destroy(sailIcon);
             TakeHelmAt(ship);
             HostLoop.Step();
             Assert.Equal(start + new Vector2(30f, 10f), ((RectTransform)hud.Find("VOR_ShipFlightHUD")).anchoredPosition);
