@@ -726,9 +726,9 @@ namespace Cytanix
         private static string CleanName(string name)
         {
             if (string.IsNullOrEmpty(name)) return string.Empty;
-            // Removes the suffixes Unity adds to instanced materials and cloned objects so names
-            // match the tables; null gives an empty string.
-            return name.Replace(" (Instance)", "").Replace("(Clone)", "").Trim();
+            // Removes the suffixes Unity adds to instanced materials and cloned objects, and the one
+            // added to blade clones, so names match the tables; null gives an empty string.
+            return name.Replace(" (Instance)", "").Replace("(Clone)", "").Replace("_StarwarsBlade", "").Trim();
         }
     }
 }

@@ -121,9 +121,9 @@ namespace Cytanix
             // This runs on the first frame after control ends, because the flag is cleared just
             // below. The hint therefore shows once per release, and each release restarts the
             // retake block.
-            if (m_wasLocalPlayerControlling && ShowExitHintOnControlRelease)
+            if (m_wasLocalPlayerControlling)
             {
-                player.Message(MessageHud.MessageType.Center, GetExitHintText());
+                if (ShowExitHintOnControlRelease) player.Message(MessageHud.MessageType.Center, GetExitHintText());
                 m_retakeControlBlockedUntil = Time.time + RetakeControlDelayAfterRelease;
             }
 

@@ -114,6 +114,25 @@ namespace Cytanix
             }
         }
 
+        private void OnDestroy()
+        {
+            // The per-renderer material copies made in CacheRoot belong to this ship alone.
+            foreach (List<RendererData> group in new[] { m_idleRenderers, m_boostRenderers })
+            {
+                foreach (RendererData data in group)
+                {
+                    if (data?.Materials == null)
+                        continue;
+
+                    foreach (Material material in data.Materials)
+                    {
+                        if (material != null)
+                            Destroy(material);
+                    }
+                }
+            }
+        }
+
         private void CacheRoot(string rootName, out GameObject root, List<RendererData> targetList)
         {
             root = null;
@@ -209,12 +228,12 @@ namespace Cytanix
                 boost = Mathf.Max(boost, m_flight.GetBoost01());
             }
 
-            // The speed test only runs when boost speed is above cruise speed, because otherwise
-            // the InverseLerp range would be inverted or empty.
+            // The speed test only runs when boost speed is above cruise speed plus BoostSpeedExtra,
+            // because otherwise the InverseLerp range would be inverted or empty.
             if (
                 m_body != null &&
                 m_flight != null &&
-                m_flight.ForwardBoostSpeed > m_flight.ForwardSpeed
+                m_flight.ForwardBoostSpeed > m_flight.ForwardSpeed + BoostSpeedExtra
             )
             {
                 float realSpeed = m_body.linearVelocity.magnitude;
