@@ -238,10 +238,10 @@ public class ArmourTests : IDisposable
         HostLoop.Steps(20);
         Assert.Single(_game.LogSince(mark), l => l.StartsWith("Warning") && l.Contains($"No encontre el prefab visual '{Belt.BeltVisualPrefabName}'"));
 
-        GameObject armature = new GameObject("Armature"), attached = new GameObject("OtherBelt");
+        GameObject armature = new GameObject("Armature"), hips = new GameObject("Hips"), attached = new GameObject("OtherBelt");
         armature.transform.SetParent(remote.m_visual.transform, false);
-        attached.transform.SetParent(new GameObject("Hips").transform, false);
-        attached.transform.parent.SetParent(armature.transform, false);
+        hips.transform.SetParent(armature.transform, false);
+        attached.transform.SetParent(hips.transform, false);
         foreach (string name in new[] { "belt_base", "ThermalDetonator1", "ThermalDetonator2", "ThermalDetonator3" })
             new GameObject(name).transform.SetParent(attached.transform, false);
         SetZdo(remote, 1, 2);
@@ -252,7 +252,7 @@ public class ArmourTests : IDisposable
         Assert.True(armature.activeSelf);
         SetZdo(remote, 1, 3);
         Assert.True(attached.activeSelf);
-        Assert.Equal("Hips", attached.transform.parent.name);
+        Assert.Same(hips.transform, attached.transform.parent);
     }
 
     [Fact]

@@ -107,7 +107,8 @@ namespace Cytanix.Tests
 
         private static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.001f, $"expected {expected}, got {actual}");
 
-        private static void Tap(KeyCode key) { HostLoop.Press(key); HostLoop.Step(); HostLoop.Release(key); HostLoop.Step(); }
+        /// <summary>Presses the key for one frame that runs <paramref name="fixedSteps"/> physics steps, then releases it for one frame.</summary>
+        private static void Tap(KeyCode key, int fixedSteps = 1) { HostLoop.Press(key); HostLoop.Step(fixedSteps: fixedSteps); HostLoop.Release(key); HostLoop.Step(); }
 
         private Ship TakeOff(string name)
         {
@@ -236,10 +237,7 @@ namespace Cytanix.Tests
             Assert.Equal(RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ, ship.m_body.constraints);
 
             // A press counts once, in a frame that runs no physics step too.
-            HostLoop.Press(KeyCode.F);
-            HostLoop.Step(0.01f, fixedSteps: 0);
-            HostLoop.Release(KeyCode.F);
-            HostLoop.Step();
+            Tap(KeyCode.F, fixedSteps: 0);
             Assert.True(flight.IsFlying());
             Assert.True(ship.GetComponent<ZNetView>().GetZDO().GetBool(FlightModeHash));
             Assert.Equal("<color=orange>Modo vuelo activado</color>", LastMessage());
@@ -276,10 +274,7 @@ namespace Cytanix.Tests
             Assert.InRange(ship.m_body.linearVelocity.magnitude, 0f, 0.5f);
 
             TakeHelmAt(ship);
-            HostLoop.Press(KeyCode.F);
-            HostLoop.Step(fixedSteps: 2);
-            HostLoop.Release(KeyCode.F);
-            HostLoop.Step();
+            Tap(KeyCode.F, fixedSteps: 2);
             Assert.False(flight.IsFlying());
             Assert.Equal("<color=yellow>Modo vuelo desactivado</color>", LastMessage());
             Assert.True(ship.m_body.useGravity);
