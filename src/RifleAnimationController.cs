@@ -2770,14 +2770,14 @@ namespace Cytanix
             // passes the threshold; pure sideways otherwise.
             if (z >= threshold)
             {
-                if (x <= -0.38f) return Direction8.ForwardLeft;
-                if (x >= 0.38f) return Direction8.ForwardRight;
+                if (x <= -threshold) return Direction8.ForwardLeft;
+                if (x >= threshold) return Direction8.ForwardRight;
                 return Direction8.Forward;
             }
-            if (z <= -0.38f)
+            if (z <= -threshold)
             {
-                if (x <= -0.38f) return Direction8.BackLeft;
-                if (x >= 0.38f) return Direction8.BackRight;
+                if (x <= -threshold) return Direction8.BackLeft;
+                if (x >= threshold) return Direction8.BackRight;
                 return Direction8.Back;
             }
 
