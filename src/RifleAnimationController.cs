@@ -2458,11 +2458,11 @@ namespace Cytanix
 
             // Leaving a supported state for an unsupported one (e.g. Dodge): treat the
             // destination as current immediately and hand the body to vanilla.
-            bool dodgePreState = IsSupportedRifleBaseState(base0);
-            bool dodgeNextState = bodyInTransition && IsSupportedRifleBaseState(base1);
+            bool supportedPreState = IsSupportedRifleBaseState(base0);
+            bool supportedNextState = bodyInTransition && IsSupportedRifleBaseState(base1);
             // This fires only when a supported state is moving toward an unsupported one. Vanilla
             // gets the body at the start of the transition, not when it finishes.
-            if (bodyInTransition && dodgePreState && !dodgeNextState)
+            if (bodyInTransition && supportedPreState && !supportedNextState)
             {
                 _upperOneShotUntil = 0f;
                 _recoverCustomAfterSpecialState = true;
@@ -2474,7 +2474,7 @@ namespace Cytanix
             // During a transition between two supported states, the destination counts as current
             // once the transition is at least halfway. For example, a Movement to Crouch
             // transition at 0.6 already selects the crouch roles.
-            if (dodgePreState && dodgeNextState)
+            if (supportedPreState && supportedNextState)
             {
                 float normalized = 0f;
                 try { normalized = Mathf.Clamp01(_vanillaControllerPlayable.GetAnimatorTransitionInfo(0).normalizedTime); }
