@@ -2399,17 +2399,17 @@ namespace Cytanix
 
             // Read both the current and the transition-target states so a state that
             // starts and ends between two ~20 Hz samples is still honoured.
-            AnimatorStateInfo base0, upper0;
-            AnimatorStateInfo base1 = default, upper1 = default;
+            AnimatorStateInfo baseState, upperState;
+            AnimatorStateInfo nextBaseState = default, nextUpperState = default;
             bool bodyInTransition = false, upperInTransition = false;
             try
             {
-                base0 = _vanillaControllerPlayable.GetCurrentAnimatorStateInfo(0);
-                upper0 = _vanillaControllerPlayable.GetCurrentAnimatorStateInfo(1);
+                baseState = _vanillaControllerPlayable.GetCurrentAnimatorStateInfo(0);
+                upperState = _vanillaControllerPlayable.GetCurrentAnimatorStateInfo(1);
                 bodyInTransition = _vanillaControllerPlayable.IsInTransition(0);
                 upperInTransition = _vanillaControllerPlayable.IsInTransition(1);
-                if (bodyInTransition) base1 = _vanillaControllerPlayable.GetNextAnimatorStateInfo(0);
-                if (upperInTransition) upper1 = _vanillaControllerPlayable.GetNextAnimatorStateInfo(1);
+                if (bodyInTransition) nextBaseState = _vanillaControllerPlayable.GetNextAnimatorStateInfo(0);
+                if (upperInTransition) nextUpperState = _vanillaControllerPlayable.GetNextAnimatorStateInfo(1);
             }
             catch
             {
@@ -2419,9 +2419,9 @@ namespace Cytanix
 
             // baseChanged compares against the state seen on the previous tick. It is used only to
             // restart the fire clip when a new fire state starts.
-            bool baseChanged = base0.fullPathHash != _lastObservedBaseStateHash;
-            _lastObservedBaseStateHash = base0.fullPathHash;
-            _lastObservedUpperStateHash = upper0.fullPathHash;
+            bool baseChanged = baseState.fullPathHash != _lastObservedBaseStateHash;
+            _lastObservedBaseStateHash = baseState.fullPathHash;
+            _lastObservedUpperStateHash = upperState.fullPathHash;
 
             float forward = GetVanillaFloat(ForwardSpeedHash);
             float sideway = GetVanillaFloat(SidewaySpeedHash);
@@ -2431,8 +2431,8 @@ namespace Cytanix
             // Equipment and reload are checked on both the current state and the transition
             // target, so an equip that starts and ends between two 20 Hz ticks still hands the
             // body to vanilla.
-            if (IsEquipmentUpperState(upper0) || IsReloadUpperState(upper0)
-                || (upperInTransition && (IsEquipmentUpperState(upper1) || IsReloadUpperState(upper1))))
+            if (IsEquipmentUpperState(upperState) || IsReloadUpperState(upperState)
+                || (upperInTransition && (IsEquipmentUpperState(nextUpperState) || IsReloadUpperState(nextUpperState))))
             {
                 // Vanilla equipment/reload never uses one of this rifle's custom upper roles.
                 // Exit straight to the fixed full-body vanilla pass.
@@ -2446,8 +2446,8 @@ namespace Cytanix
 
             // Jump/Jump Loop/Jump End own the whole body. Treat the entire jump
             // family as Movement-only arms so End cannot re-open the upper pass.
-            bool jumpPreBase = IsRifleJumpState(base0);
-            bool jumpNextBase = bodyInTransition && IsRifleJumpState(base1);
+            bool jumpPreBase = IsRifleJumpState(baseState);
+            bool jumpNextBase = bodyInTransition && IsRifleJumpState(nextBaseState);
             if (jumpPreBase || jumpNextBase)
             {
                 _upperOneShotUntil = 0f;
@@ -2458,8 +2458,8 @@ namespace Cytanix
 
             // Leaving a supported state for an unsupported one (e.g. Dodge): treat the
             // destination as current immediately and hand the body to vanilla.
-            bool supportedPreState = IsSupportedRifleBaseState(base0);
-            bool supportedNextState = bodyInTransition && IsSupportedRifleBaseState(base1);
+            bool supportedPreState = IsSupportedRifleBaseState(baseState);
+            bool supportedNextState = bodyInTransition && IsSupportedRifleBaseState(nextBaseState);
             // This fires only when a supported state is moving toward an unsupported one. Vanilla
             // gets the body at the start of the transition, not when it finishes.
             if (bodyInTransition && supportedPreState && !supportedNextState)
@@ -2470,7 +2470,7 @@ namespace Cytanix
                 return;
             }
 
-            AnimatorStateInfo currentBase = base0;
+            AnimatorStateInfo currentBase = baseState;
             // During a transition between two supported states, the destination counts as current
             // once the transition is at least halfway. For example, a Movement to Crouch
             // transition at 0.6 already selects the crouch roles.
@@ -2479,7 +2479,7 @@ namespace Cytanix
                 float normalized = 0f;
                 try { normalized = Mathf.Clamp01(_vanillaControllerPlayable.GetAnimatorTransitionInfo(0).normalizedTime); }
                 catch { }
-                if (normalized >= 0.5f) currentBase = base1;
+                if (normalized >= 0.5f) currentBase = nextBaseState;
             }
 
             if (!IsSupportedRifleBaseState(currentBase))
