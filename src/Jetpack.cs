@@ -546,20 +546,20 @@ public class Jetpack : MonoBehaviour
 
         // Shift alone does nothing. Boost applies only while the player is moving or ascending,
         // and only then does it burn extra fuel.
-        bool flyjetpackmode = isBoostButtonPressed && isMoving;
-        m_isBoosting = flyjetpackmode;
+        bool boostMode = isBoostButtonPressed && isMoving;
+        m_isBoosting = boostMode;
 
-        UpdateFuel(dt, flyjetpackmode);
+        UpdateFuel(dt, boostMode);
 
         float skillFactor = JetpackSkill.Factor(m_player);
         // Skill adds up to 20% speed. At factor 1 the normal speed becomes 18 × 1.2 = 21.6 and the
         // boost speed 65 × 1.2 = 78.
         float skillUpgrade = 1f + 0.2f * skillFactor;
-        float currentVerticalSpeed = (flyjetpackmode ? boostSpeed : normalSpeed) * skillUpgrade;
-        float currentAscendSpeed = (flyjetpackmode ? ascendBoostSpeed : ascendNormalSpeed) * skillUpgrade;
+        float currentVerticalSpeed = (boostMode ? boostSpeed : normalSpeed) * skillUpgrade;
+        float currentAscendSpeed = (boostMode ? ascendBoostSpeed : ascendNormalSpeed) * skillUpgrade;
         // Units per second of velocity change. At a 0.02 s step, normal flight changes velocity by
         // 0.8 per step and boost by 1.8.
-        float acceleration = flyjetpackmode ? 90f : 40f;
+        float acceleration = boostMode ? 90f : 40f;
 
         float verticalVelocity = 0f;
 
@@ -611,9 +611,9 @@ public class Jetpack : MonoBehaviour
         m_player.m_fallTimer = 0f;
 
         // Animator forward speed: 7 when boosting, 1 when moving, 0 when hovering.
-        SetJetAnimationFloat(Character.s_forwardSpeed, isMovingHoriz ? (flyjetpackmode ? 7f : 1f) : 0f, ref m_lastForwardSpeed);
+        SetJetAnimationFloat(Character.s_forwardSpeed, isMovingHoriz ? (boostMode ? 7f : 1f) : 0f, ref m_lastForwardSpeed);
 
-        UpdateAnimation(flyjetpackmode, isAscendButtonPressed, isRising, isDescending, isMovingHoriz);
+        UpdateAnimation(boostMode, isAscendButtonPressed, isRising, isDescending, isMovingHoriz);
 
         m_fixedWorkMs += (Time.realtimeSinceStartup - physicsStartTime) * 1000f;
         m_fixedWorkSamples++;
@@ -707,7 +707,7 @@ public class Jetpack : MonoBehaviour
     }
 
     public void UpdateAnimation(
-        bool flyjetpackmode,
+        bool boostMode,
         bool ascending,
         bool isRising,
         bool isDescending,
@@ -719,7 +719,7 @@ public class Jetpack : MonoBehaviour
             return;
         }
 
-        string pose = flyjetpackmode ? "Anim_Jetpack_Flight_Boost"
+        string pose = boostMode ? "Anim_Jetpack_Flight_Boost"
             : isRising ? "Anim_Jetpack_Flight_Up_01"
             : isDescending ? "Anim_Jetpack_Flight_Down_02"
             : isMovingHoriz ? "Anim_Jetpack_Flight_Forward"
@@ -1005,14 +1005,14 @@ public class Jetpack : MonoBehaviour
     /// Burns the battery timer in seconds of flight. With boost 2.5 and full skill (efficiency
     /// 0.75), a 30 s battery lasts 30 / 1.875 = 16 s.
     /// </summary>
-    public void UpdateFuel(float dt, bool flyJetpackMode)
+    public void UpdateFuel(float dt, bool boostMode)
     {
         if (!TryCacheComponents())
         {
             return;
         }
 
-        float drainMultiplier = flyJetpackMode
+        float drainMultiplier = boostMode
             ? m_boostFuelDrainMultiplier
             : m_normalFuelDrainMultiplier;
 
