@@ -555,7 +555,7 @@ public class Jetpack : MonoBehaviour
         // Skill adds up to 20% speed. At factor 1 the normal speed becomes 18 × 1.2 = 21.6 and the
         // boost speed 65 × 1.2 = 78.
         float skillUpgrade = 1f + 0.2f * skillFactor;
-        float currentVerticalSpeed = (boostMode ? boostSpeed : normalSpeed) * skillUpgrade;
+        float currentHorizontalSpeed = (boostMode ? boostSpeed : normalSpeed) * skillUpgrade;
         float currentAscendSpeed = (boostMode ? ascendBoostSpeed : ascendNormalSpeed) * skillUpgrade;
         // Units per second of velocity change. At a 0.02 s step, normal flight changes velocity by
         // 0.8 per step and boost by 1.8.
@@ -573,7 +573,7 @@ public class Jetpack : MonoBehaviour
             verticalVelocity = currentAscendSpeed;
         }
 
-        Vector3 targetVelocity = inputDirection * currentVerticalSpeed;
+        Vector3 targetVelocity = inputDirection * currentHorizontalSpeed;
         // The altitude cap can lower or reverse the vertical request. It never raises it.
         targetVelocity.y = LimitJetpackAscent(verticalVelocity, acceleration, currentAscendSpeed);
         m_flightTargetVelocity = targetVelocity;
