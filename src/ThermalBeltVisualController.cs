@@ -107,12 +107,12 @@ namespace Cytanix
 
             var belt = IsThermalBeltEquipped();
             var total = CountThermalDetonators();
-            var thrown = CountHeldThermalDetonators();
+            var held = CountHeldThermalDetonators();
             // Detonators held in the hands are subtracted and the result is clamped to 0..3. For
             // example, 5 carried with 1 held gives min(4,3) = 3 shown. Without the belt, the count
             // is 0.
             var visibleCount = belt
-                ? Mathf.Clamp(total - thrown, 0, MaxVisibleDetonators)
+                ? Mathf.Clamp(total - held, 0, MaxVisibleDetonators)
                 : 0;
 
             var visible = belt;
