@@ -115,7 +115,6 @@ namespace Cytanix
                 ? Mathf.Clamp(total - held, 0, MaxVisibleDetonators)
                 : 0;
 
-            var visible = belt;
             // A key that is absent reads as -1 and never equals a valid count, so the first sync
             // always writes it.
             if (zdo.GetInt(ThermalBeltVisualSystem.BombCountHash, -1) != visibleCount)
@@ -123,7 +122,7 @@ namespace Cytanix
                 zdo.Set(ThermalBeltVisualSystem.BombCountHash, visibleCount);
             }
 
-            var visibleInt = visible ? 1 : 0;
+            var visibleInt = belt ? 1 : 0;
             if (zdo.GetInt(ThermalBeltVisualSystem.BeltVisibleHash, 0) != visibleInt)
             {
                 zdo.Set(ThermalBeltVisualSystem.BeltVisibleHash, visibleInt);
