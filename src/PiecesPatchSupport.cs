@@ -54,13 +54,13 @@ namespace Cytanix
                 return;
             }
 
-            Vector3 planePosition = __instance.transform.position;
-            bool supportedBySalvaged = false;
+            Vector3 piecePosition = __instance.transform.position;
+            bool supportedByShip = false;
 
             // Ray starts 0.5 above the piece so a collider flush with its pivot is still hit, and
             // reaches 10 down.
             if (Physics.Raycast(
-                planePosition + Vector3.up * 0.5f,
+                piecePosition + Vector3.up * 0.5f,
                 Vector3.down,
                 out RaycastHit hit,
                 VerticalCheckDistance,
@@ -68,13 +68,13 @@ namespace Cytanix
                 QueryTriggerInteraction.Ignore) &&
                 IsBuildableShipCollider(hit.collider))
             {
-                supportedBySalvaged = true;
+                supportedByShip = true;
             }
 
-            if (!supportedBySalvaged)
+            if (!supportedByShip)
             {
                 int count = Physics.OverlapSphereNonAlloc(
-                    planePosition,
+                    piecePosition,
                     LateralCheckRadius,
                     NearbyColliders,
                     ~0,
@@ -88,7 +88,7 @@ namespace Cytanix
                     NearbyColliders[i] = null;
                     if (collider == null) continue;
                     if (!IsBuildableShipCollider(collider)) continue;
-                    supportedBySalvaged = true;
+                    supportedByShip = true;
                     break;
                 }
             }
@@ -98,10 +98,10 @@ namespace Cytanix
             SupportCache[instanceId] = new SupportCacheEntry
             {
                 Time = now,
-                Supported = supportedBySalvaged
+                Supported = supportedByShip
             };
 
-            if (!supportedBySalvaged) return;
+            if (!supportedByShip) return;
 
             __result = true;
         }
