@@ -340,77 +340,77 @@ namespace Cytanix
 			// -----------------------------------------------------------------
             // STA Slave - subir / salir de la nave
             // -----------------------------------------------------------------
-            ShipBoardingAccess starraiderBoarding =
+            ShipBoardingAccess starSlaveBoarding =
                 STA_SLAVE.Prefab.GetComponent<ShipBoardingAccess>();
 
-            if (starraiderBoarding == null)
+            if (starSlaveBoarding == null)
             {
-                starraiderBoarding = STA_SLAVE.Prefab.AddComponent<ShipBoardingAccess>();
+                starSlaveBoarding = STA_SLAVE.Prefab.AddComponent<ShipBoardingAccess>();
             }
 
             // Boarding ties its prompts to the "controls" object moved by the pose swap, so the
             // two names must stay in step.
-            starraiderBoarding.EnableBoardingAccess = true;
+            starSlaveBoarding.EnableBoardingAccess = true;
 
-            starraiderBoarding.TargetControlsName = "controls";
-            starraiderBoarding.HoverName = "STA SLAVE";
-            starraiderBoarding.EnterText = "Entrar a la nave";
-            starraiderBoarding.ExitText = "Salir de la nave";
+            starSlaveBoarding.TargetControlsName = "controls";
+            starSlaveBoarding.HoverName = "STA SLAVE";
+            starSlaveBoarding.EnterText = "Entrar a la nave";
+            starSlaveBoarding.ExitText = "Salir de la nave";
             // Tecla para bajarte de la nave.
-            starraiderBoarding.ExitShipKey = KeyCode.G;
-            starraiderBoarding.EnableExitShipKey = true;
-            starraiderBoarding.ShowExitHintOnControlRelease = true;
+            starSlaveBoarding.ExitShipKey = KeyCode.G;
+            starSlaveBoarding.EnableExitShipKey = true;
+            starSlaveBoarding.ShowExitHintOnControlRelease = true;
             // After a release, the use key can retake control within 7 units once 0.35 s have
             // passed. A fresh boarding waits 0.9 s instead.
-            starraiderBoarding.RetakeFlightControlWithUseKey = true;
-            starraiderBoarding.RetakeControlDelayAfterRelease = 0.35f;
-            starraiderBoarding.RetakeControlRange = 7f;
+            starSlaveBoarding.RetakeFlightControlWithUseKey = true;
+            starSlaveBoarding.RetakeControlDelayAfterRelease = 0.35f;
+            starSlaveBoarding.RetakeControlRange = 7f;
 
-            starraiderBoarding.RememberLocalPlayerForExit = true;
+            starSlaveBoarding.RememberLocalPlayerForExit = true;
 
             // Exit can fall back to a remembered local player up to 22 units away, even when the
             // player is no longer close to the ship.
-            starraiderBoarding.ExitShipFallbackRange = 22f;
+            starSlaveBoarding.ExitShipFallbackRange = 22f;
 
-            starraiderBoarding.RetakeControlDelayAfterBoard = 0.9f;
+            starSlaveBoarding.RetakeControlDelayAfterBoard = 0.9f;
 
             // The box-shaped zone and the onboard volume are turned off. Their centres and sizes
             // below are still set, so either one can be turned back on without picking new values.
-            starraiderBoarding.UseInteractionZone = false;
+            starSlaveBoarding.UseInteractionZone = false;
 
             // Subida mediante los colliders de tierra y vuelo.
-            starraiderBoarding.UseColliderBoardingProxies = true;
+            starSlaveBoarding.UseColliderBoardingProxies = true;
             // The semicolon-separated list must name the same roots as the collider swap, so the
             // boarding prompt works from whichever collider set is active.
-            starraiderBoarding.BoardingColliderRootNames = "collider_ground;collider_flight";
-            starraiderBoarding.BoardingColliderUseDistance = 1.8f;
+            starSlaveBoarding.BoardingColliderRootNames = "collider_ground;collider_flight";
+            starSlaveBoarding.BoardingColliderUseDistance = 1.8f;
 
-            starraiderBoarding.UsePhysicalOnboardVolume = false;
+            starSlaveBoarding.UsePhysicalOnboardVolume = false;
 
-            starraiderBoarding.InteractionZoneCenter = new Vector3(0f, 4f, 0f);
-            starraiderBoarding.InteractionZoneSize = new Vector3(14f, 8f, 18f);
+            starSlaveBoarding.InteractionZoneCenter = new Vector3(0f, 4f, 0f);
+            starSlaveBoarding.InteractionZoneSize = new Vector3(14f, 8f, 18f);
 
-            starraiderBoarding.OnboardVolumeCenter = new Vector3(0f, 4f, 0f);
-            starraiderBoarding.OnboardVolumeSize = new Vector3(15f, 9f, 19f);
+            starSlaveBoarding.OnboardVolumeCenter = new Vector3(0f, 4f, 0f);
+            starSlaveBoarding.OnboardVolumeSize = new Vector3(15f, 9f, 19f);
             // A 6 by 3 by 5 box centred at (0, 6.4, -2.35) hides the boarding prompt. That puts it
             // around the entry point at (-0.42, 6.5, -1.6), so a player who is already aboard does
             // not see it.
-            starraiderBoarding.SuppressBoardingPromptInsideVolume = true;
+            starSlaveBoarding.SuppressBoardingPromptInsideVolume = true;
 
-            starraiderBoarding.BoardingPromptSuppressionCenter = new Vector3(0f, 6.4f, -2.35f);
-            starraiderBoarding.BoardingPromptSuppressionSize = new Vector3(6f, 3f, 5f);
+            starSlaveBoarding.BoardingPromptSuppressionCenter = new Vector3(0f, 6.4f, -2.35f);
+            starSlaveBoarding.BoardingPromptSuppressionSize = new Vector3(6f, 3f, 5f);
 
             // Entrada.
-            starraiderBoarding.EntryPointName = "boarding_entry_point";
-            starraiderBoarding.EntryPointLocalPosition = new Vector3(-0.42f, 6.50f, -1.60f);
-            starraiderBoarding.EntryPointLocalEuler = new Vector3(0f, 0f, 0f);
+            starSlaveBoarding.EntryPointName = "boarding_entry_point";
+            starSlaveBoarding.EntryPointLocalPosition = new Vector3(-0.42f, 6.50f, -1.60f);
+            starSlaveBoarding.EntryPointLocalEuler = new Vector3(0f, 0f, 0f);
 
             // Salida.
-            starraiderBoarding.ExitPointName = "boarding_exit_point";
+            starSlaveBoarding.ExitPointName = "boarding_exit_point";
             // The exit point sits beside and behind the hull, near ground height, and is turned
             // 180° so the player faces away from the ship on leaving.
-            starraiderBoarding.ExitPointLocalPosition = new Vector3(-4.50f, 1.25f, -5.50f);
-            starraiderBoarding.ExitPointLocalEuler = new Vector3(0f, 180f, 0f);
+            starSlaveBoarding.ExitPointLocalPosition = new Vector3(-4.50f, 1.25f, -5.50f);
+            starSlaveBoarding.ExitPointLocalEuler = new Vector3(0f, 180f, 0f);
             
             // -----------------------------------------------------------------
             // STA_Slave - Asientos de pasajeros
