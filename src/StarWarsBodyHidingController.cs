@@ -267,19 +267,19 @@ namespace Cytanix
             for (int offset = 0; offset < 3; offset++)
             {
                 BoneWeight weight = weights[triangles[start + offset]];
-                float total = Mathf.Max(weight.weight0, weight.weight1, weight.weight2, weight.weight3);
+                float largestWeight = Mathf.Max(weight.weight0, weight.weight1, weight.weight2, weight.weight3);
 
                 // A vertex with all weights zero cannot match and is skipped, which also avoids
                 // dividing by zero.
-                if (total <= 0f)
+                if (largestWeight <= 0f)
                 {
                     continue;
                 }
 
-                if ((hidden.Contains(weight.boneIndex0) && weight.weight0 / total > 0.9f) ||
-                    (hidden.Contains(weight.boneIndex1) && weight.weight1 / total > 0.9f) ||
-                    (hidden.Contains(weight.boneIndex2) && weight.weight2 / total > 0.9f) ||
-                    (hidden.Contains(weight.boneIndex3) && weight.weight3 / total > 0.9f))
+                if ((hidden.Contains(weight.boneIndex0) && weight.weight0 / largestWeight > 0.9f) ||
+                    (hidden.Contains(weight.boneIndex1) && weight.weight1 / largestWeight > 0.9f) ||
+                    (hidden.Contains(weight.boneIndex2) && weight.weight2 / largestWeight > 0.9f) ||
+                    (hidden.Contains(weight.boneIndex3) && weight.weight3 / largestWeight > 0.9f))
                 {
                     return true;
                 }
