@@ -108,7 +108,7 @@ namespace Cytanix
         private int _lastObservedBaseStateHash;
         private int _lastObservedUpperStateHash;
 
-        // Manual diagnostics. F9 reports the actual current state instead of a
+        // Manual diagnostics. F8 reports the actual current state instead of a
         // theoretical phase estimate, including both halves of an Animator transition.
         private const KeyCode AnimatorStateDumpKey = KeyCode.F8;
         private const KeyCode BoneDiagToggleKey = KeyCode.F9;
